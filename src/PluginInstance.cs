@@ -1,4 +1,3 @@
-using Bindl.Plugin.Dtos;
 using PluginInstance.Abstractions;
 using PluginInstance.Api;
 using PluginInstance.DB;
@@ -9,7 +8,6 @@ using PluginInstance.Observers;
 using PluginInstance.Processors;
 using PluginInstance.Services;
 using PluginInstance.Timers;
-using PluginInstance.Utils;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Payments;
@@ -80,14 +78,16 @@ namespace PluginInstance
             IsInitialized = true;
             IsStoped = false;
             DependencyInjectionHelper.Initialize();
-            ConfigService = new ConfigService();
+            // The DI singleton that every settings getter reads; it is initialised before the
+            // loader's values are written into it.
+            ConfigService = (ConfigService)DependencyInjectionHelper.GetService<IConfigService>()!;
+            ConfigService.Initialize();
             // Subscribers to OnNeedConfigInstance fill configInit.Config; with no subscriber the
             // config file is updated from whatever the default event args hold.
             var configInit = new Get.Front.BindlPlugin.EventArguments.ConfigInstanceEventArgs();
             OnNeedConfigInstance?.Invoke(this, configInit);
             ConfigService.UpdateConfigFile(configInit.Config);
             DependencyInjectionHelper.GetService<IButtonsController>().CreateButtons();
-            DependencyInjectionHelper.GetService<IConfigService>().Initialize();
             // Handlers only log; they do not stop the process from terminating on an unhandled
             // exception.
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
@@ -245,12 +245,11 @@ namespace PluginInstance
 
         public void CheckMainCash()
         {
+            isMainCashDesk = PluginSettingsHelper.IsMainCashDesk;
             // The processor is registered only on the main cash desk.
-            if (PluginSettingsHelper.IsMainCashDesk)
+            if (isMainCashDesk)
                 _disposableList.Add(PluginContext.Operations.RegisterPaymentSystem(PaymentProcessor, false, default(Resto.Front.Api.Data.Payments.FiscalPaymentTypeGroup)));
 
-            // This logs the static isMainCashDesk field, which this class never assigns, not
-            // PluginSettingsHelper.IsMainCashDesk.
             PluginContext.Log.Info($"Is Main Cash Desk: {isMainCashDesk}");
         }
 
@@ -330,9 +329,10 @@ namespace PluginInstance
 
         public void Dispose()
         {
-            // Disposes _subscriptions, which nothing adds to; items in _disposableList are not
-            // disposed here.
-            _subscriptions.ForEach(s => s?.Dispose());
+            // Releases buttons, subscriptions, the payment system, the local store and the timers,
+            // newest first, and the settings button.
+            _disposableList.AsEnumerable().Reverse().ToList().ForEach(d => d?.Dispose());
+            DependencyInjectionHelper.GetService<IButtonsController>()?.Dispose();
         }
     }
 }

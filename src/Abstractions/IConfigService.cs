@@ -12,7 +12,7 @@ namespace PluginInstance.Abstractions
         /// Handler for log messages raised by the configuration manager, carrying the level, the
         /// text and an optional exception.
         /// </summary>
-        void OnLogMessagePrint(object sender, (LogLevel level, string Message, Exception exception) e);
+        void OnLogMessagePrint(object sender, (LogLevel level, string message, Exception exs) e);
 
         /// <summary>
         /// Called after the configuration is saved, so that settings can be reapplied.

@@ -381,7 +381,7 @@ namespace PluginInstance.Handlers
                         var order = PluginContext.Operations.TryGetOrderById(id);
                         //Если не нашли заказ, значит, его нет среди открытых заказов. Проверяем БД в поиске такого заказа.
                         //Если есть в БД, то осуществляем его пересоздание. Иначе удаляем данные о нём при следующем сохранении данных об открытых заказах
-                        if (BindlOrdersFromApi?.FirstOrDefault(bindlOrder => bindlOrderFromDb.Id == order?.Id.ToString()) == null)
+                        if (BindlOrdersFromApi?.FirstOrDefault(bindlOrder => bindlOrder?.Id == bindlOrderFromDb.Id) == null)
                         {
                             BindlDbOrders.Remove(bindlOrderFromDb);
                         }
@@ -804,8 +804,8 @@ namespace PluginInstance.Handlers
             IOrder order = PluginContext.Operations.TryGetOrderById(orderId);
             if (order == null || order.Status != OrderStatus.New)
                 return;
-            DiscountHelper.TryAddDiscount(ref bindlOrder, order);
-            PaymentHelper.TryAddPayment(ref bindlOrder, PluginContext.Operations.TryGetOrderById(orderId));
+            DiscountHelper.TryAddDiscount(ref bindlOrder, order, null);
+            PaymentHelper.TryAddPayment(ref bindlOrder, PluginContext.Operations.TryGetOrderById(orderId), null);
         }
 
         /// <summary>

@@ -6,7 +6,6 @@ using Get.Component.PluginConfigManager.Events;
 using Get.Front.BindlPlugin.Dtos;
 using PluginInstance.Abstractions;
 using PluginInstance.Helpers;
-using PluginInstance.Models;
 using PluginInstance.Timers;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Payments;

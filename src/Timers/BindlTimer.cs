@@ -1,4 +1,5 @@
 using PluginInstance.Api;
+using PluginInstance.DB;
 using PluginInstance.DTOs;
 using PluginInstance.Handlers;
 using PluginInstance.Helpers;
