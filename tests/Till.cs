@@ -1,6 +1,7 @@
 // Test helper: a till as the start program builds it (host stand-in, loader, real plugin) against a
 // fresh loyalty stand-in on a free port, in a temporary data folder.
 using System.Net.Http.Json;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using FrontApiStandIn;
 using Microsoft.AspNetCore.Builder;
@@ -13,6 +14,9 @@ namespace Tests;
 
 public sealed class Till : IDisposable
 {
+    public const string Pizza = "44444444-0000-0000-0000-000000000001", Salad = "44444444-0000-0000-0000-000000000002",
+        Lemonade = "44444444-0000-0000-0000-000000000003", HalfPizza = "44444444-0000-0000-0000-000000000004", Cake = "44444444-0000-0000-0000-000000000005";
+
     private static readonly string Here = AppContext.BaseDirectory;
     private readonly WebApplication _service;
     private readonly HttpClient _http;
@@ -65,10 +69,32 @@ public sealed class Till : IDisposable
 
     public string Log => File.ReadAllText(Terminal.Log.Path);
 
+    /// <summary>The card data the plugin stored in the order's external data.</summary>
+    public JsonNode? CardData(int order) =>
+        Order(order).ExternalData.TryGetValue("Bindl card_number", out var json) ? JsonNode.Parse(json) : null;
+
+    /// <summary>Places an app order in the service: items are (product, amount, price).</summary>
+    public int AppOrder(string? name, string phone, object place, bool paid, params (string Product, int Amount, int Price)[] items)
+    {
+        var order = new JsonObject
+        {
+            ["customer"] = new JsonObject { ["name"] = name, ["phone"] = phone },
+            ["items"] = new JsonArray(items.Select(i => (JsonNode)new JsonObject { ["productId"] = i.Product, ["amount"] = i.Amount, ["price"] = i.Price }).ToArray()),
+            ["paid"] = paid
+        };
+        order[place is int ? "table" : "address"] = JsonSerializer.SerializeToNode(place);
+        return (int)Admin("admin/orders", order)["idServer"]!;
+    }
+
+    /// <summary>The service's copy of an order.</summary>
+    public JsonNode ServiceOrder(int idServer) => State()["orders"]!.AsArray().First(o => (int)o!["idServer"]! == idServer)!;
+
     public JsonNode State() => _http.GetFromJsonAsync<JsonNode>("admin/state").GetAwaiter().GetResult()!;
 
     public JsonNode Admin(string path, object body) =>
         _http.PostAsJsonAsync(path, body).GetAwaiter().GetResult().Content.ReadFromJsonAsync<JsonNode>().GetAwaiter().GetResult()!;
+
+    public void StopService() => _service.StopAsync().GetAwaiter().GetResult();
 
     /// <summary>Waits for something the plugin does on a timer thread.</summary>
     public static void WaitFor(Func<bool> condition, int seconds = 20)
@@ -87,5 +113,12 @@ public sealed class Till : IDisposable
         Host.Execute("quit");
         _service.StopAsync().GetAwaiter().GetResult();
         _http.Dispose();
+        try
+        {
+            Directory.Delete(DataFolder, true);
+        }
+        catch (IOException)
+        {
+        }
     }
 }

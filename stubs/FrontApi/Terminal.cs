@@ -494,15 +494,15 @@ namespace FrontApiStandIn
     {
         public string Path { get; }
 
-        public FileLog(string path)
-        {
-            Path = path;
-            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
-        }
+        public FileLog(string path) => Path = path;
 
         private void Write(string level, string message)
         {
-            lock (this) File.AppendAllText(Path, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {level} {message}{Environment.NewLine}");
+            lock (this)
+            {
+                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path)!);
+                File.AppendAllText(Path, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {level} {message}{Environment.NewLine}");
+            }
         }
 
         public void Info(string message) => Write("INFO", message);
