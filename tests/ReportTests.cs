@@ -66,6 +66,7 @@ public class ReportTests
         Assert.Equal(500m, (decimal)report["bonusesUsed"]!);
         Assert.Equal("Пицца Маргарита", (string)report["products"]![0]!["title"]!);
         Assert.Equal(20, (int)till.State()["cards"]![1]!["loyalty"]!["bonuses_all"]!);
+        Assert.Equal("FINISHED", (string)Assert.Single(Orders(till))!["status"]!);
 
         till.Do("new 2");
         till.Do("add 2 3");

@@ -72,8 +72,7 @@ namespace Get.Component.PluginConfigManager
         {
             value = null;
             if (typeof(T) == typeof(ConfigOption))
-                value = (SelectionOptions ?? GetDefaultBooleanOptions()).Concat(GetDefaultBooleanOptions())
-                    .FirstOrDefault(o => string.Equals(o.ToString(), text, StringComparison.OrdinalIgnoreCase));
+                value = (SelectionOptions ?? GetDefaultBooleanOptions()).FirstOrDefault(o => string.Equals(o.ToString(), text, StringComparison.OrdinalIgnoreCase));
             else if (typeof(T) == typeof(int) && int.TryParse(text, out var number))
                 value = number;
             else if (typeof(T) == typeof(Guid) && Guid.TryParse(text, out var id))
