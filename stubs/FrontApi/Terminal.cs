@@ -55,7 +55,6 @@ namespace FrontApiStandIn
         public List<Button<(IOrder, IOperationService, IViewManager)>> OrderButtons { get; } = new();
         public List<Button<(IViewManager, IReceiptPrinter)>> MenuButtons { get; } = new();
         public List<(string Kind, string Text)> Messages { get; } = new();
-        public bool ShutdownRequested { get; private set; }
 
         public Terminal(TerminalData data, string dataFolder)
         {
@@ -66,11 +65,7 @@ namespace FrontApiStandIn
         }
 
         /// <summary>Sets up PluginContext so that a plugin loaded next talks to this terminal.</summary>
-        public void Install() => PluginContext.Initialize(Log, this, this, this, () =>
-        {
-            ShutdownRequested = true;
-            Print("HOST", "the plugin asked the host to shut it down");
-        });
+        public void Install() => PluginContext.Initialize(Log, this, this, this, () => Print("HOST", "the plugin asked the host to shut it down"));
 
         public void Print(string kind, string text)
         {
