@@ -333,14 +333,18 @@ namespace FrontApiStandIn
             return true;
         }
 
+        /// <summary>The registered processor of the payment system the type belongs to, if any.</summary>
+        private IPaymentProcessor? ProcessorOf(PaymentType type)
+        {
+            lock (_paymentSystems)
+                return type.PaymentSystemKey != null && _paymentSystems.TryGetValue(type.PaymentSystemKey, out var processor) ? processor : null;
+        }
+
         public PaymentItem AddPayment(Order order, PaymentType type, decimal sum)
         {
             var payment = new PaymentItem { Type = type, Sum = sum, Status = PaymentStatus.Incoming };
             lock (Sync) order.PaymentList.Add(payment);
-            IPaymentProcessor? processor = null;
-            lock (_paymentSystems)
-                if (type.PaymentSystemKey != null)
-                    _paymentSystems.TryGetValue(type.PaymentSystemKey, out processor);
+            var processor = ProcessorOf(type);
             processor?.OnPaymentAdded(order, payment, GetCurrentUser(), this, _context, View, _context);
             Raise(_orderChanged, new EntityChangedEventArgs<IOrder>(order));
             return payment;
@@ -348,10 +352,7 @@ namespace FrontApiStandIn
 
         public void Refund(Order? order, PaymentType type, decimal sum)
         {
-            IPaymentProcessor? processor = null;
-            lock (_paymentSystems)
-                if (type.PaymentSystemKey != null)
-                    _paymentSystems.TryGetValue(type.PaymentSystemKey, out processor);
+            var processor = ProcessorOf(type);
             if (processor == null)
                 Print("HOST", $"refund of {sum:0.00} by '{type.Name}' done by the host itself");
             else if (order == null)
