@@ -35,6 +35,25 @@ public class ReportTests
     }
 
     [Fact]
+    public void J9_CardOrderBilledAfterItsServiceOrderExistsKeepsOneServiceOrder()
+    {
+        using var till = new Till();
+        till.Do("new 1");
+        till.Do("add 1 1");
+        till.Do("button 1", "0", "barcode 1001");
+        Thread.Sleep(Window);
+        till.Do("add 1 3");
+        till.Do("bill 1");
+        till.Do("pay 1 1 540");
+        till.Do("close 1");
+
+        var order = Assert.Single(Orders(till))!;
+        Assert.Equal(1001, (int)order["idServer"]!);
+        Assert.Equal("FINISHED", (string)order["status"]!);
+        Assert.Equal(60m, (decimal)order["discountSum"]!);
+    }
+
+    [Fact]
     public void J9_NothingIsSentFromASecondaryCashDesk()
     {
         using var till = new Till(config => config["IsMainCashDesk"] = "False");
@@ -83,7 +102,6 @@ public class ReportTests
         using var till = new Till();
         var id = till.AppOrder("Мария", "79001110002", 3, false, (Till.Lemonade, 2, 150));
         till.Do("menu 2");
-        Thread.Sleep(Window);
         till.Do("cheque 1");
 
         Assert.NotNull(till.Order(1).ItemList[0].PrintTime);
@@ -97,6 +115,7 @@ public class ReportTests
         var deleted = till.AppOrder("Мария", "79001110002", 3, false, (Till.Pizza, 1, 450));
         var changed = till.AppOrder("Мария", "79001110002", 4, false, (Till.Pizza, 1, 450));
         var delivery = till.AppOrder("Олег", "79001110003", new { address = "ул. Ленина, 5", house = "5", flat = "12" }, false, (Till.Lemonade, 3, 150));
+        var finished = till.AppOrder("Олег", "79001110003", new { address = "ул. Ленина, 7", house = "7", flat = "1" }, false, (Till.Lemonade, 1, 150));
         till.Do("menu 2");
         till.Do("delete 1");
         till.Do("add 2 3");
@@ -112,5 +131,12 @@ public class ReportTests
         till.Do("menu 2");
         Assert.Equal(2, till.ServiceOrder(changed)["items"]!.AsArray().Count);
         Assert.True(till.Shown("WARNING", "Заказ 2 был обновлен."));
+
+        // A finished order is no longer listed by the service: its record is dropped, nothing is sent.
+        till.Do("closedelivery 4");
+        Assert.Equal("FINISHED", (string)till.ServiceOrder(finished)["status"]!);
+        var received = till.State()["receivedOrders"]!.AsArray().Count;
+        till.Do("reboot");
+        Assert.Equal(received, till.State()["receivedOrders"]!.AsArray().Count);
     }
 }

@@ -818,7 +818,7 @@ namespace PluginInstance.Handlers
             var currentBindlOrder = BindlOrdersFromApi?.FirstOrDefault(i => Guid.TryParse(i?.Id, out Guid iId) && iId == tuple.order.Id && i.Status == BindlOrderStatus.Created.DisplayName());
             if (currentBindlOrder == null || tuple.order.Items == null || tuple.order.Items.Count == 0)
                 return;
-            SendUpdateByOrder(tuple.order, currentBindlOrder);
+            SendUpdateByOrder(tuple.order, new BindlOrder(tuple.order, currentBindlOrder));
         }
 
         /// <summary>

@@ -97,7 +97,8 @@ public static class LoyaltyServer
             return Json(card.ToJson());
         });
 
-        Post("/v2/orders/list", (ctx, body) => Json(Array(s.Orders)));
+        // Only orders in progress are listed; /admin/state shows all of them.
+        Post("/v2/orders/list", (ctx, body) => Json(Array(s.Orders.Where(o => Str(o["status"]) is not ("FINISHED" or "CANCELED")))));
 
         Post("/v2/orders", (ctx, body) =>
         {
@@ -105,8 +106,10 @@ public static class LoyaltyServer
             s.Received.Add(sent.DeepClone());
             var order = (JsonObject)sent.DeepClone();
             var id = Int(order["idServer"]);
-            var index = id == null ? -1 : s.Orders.FindIndex(o => Int(o["idServer"]) == id);
-            if (id == null) order["idServer"] = s.NextIdServer++;
+            // Without an idServer, a held order with the same POS id is updated and keeps its idServer.
+            var index = id != null ? s.Orders.FindIndex(o => Int(o["idServer"]) == id)
+                : Str(order["id"]) is { Length: > 0 } posId ? s.Orders.FindIndex(o => SameId(o["id"], posId)) : -1;
+            if (id == null) order["idServer"] = index < 0 ? s.NextIdServer++ : s.Orders[index]["idServer"]!.DeepClone();
             else s.NextIdServer = Math.Max(s.NextIdServer, id.Value + 1);
             if (index < 0) s.Orders.Add(order);
             else s.Orders[index] = order;
