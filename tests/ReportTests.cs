@@ -10,15 +10,22 @@ public class ReportTests
 
     private static JsonArray Orders(Till till) => till.State()["orders"]!.AsArray();
 
-    [Fact]
-    public void J9_CardOrderGetsAServiceOrderThatFollowsItsChanges()
+    /// <summary>Order 1 with card 1001, changed after the check-in's 5 s window so the service holds it.</summary>
+    private static Till CardOrderKnownToTheService()
     {
-        using var till = new Till();
+        var till = new Till();
         till.Do("new 1");
         till.Do("add 1 1");
         till.Do("button 1", "0", "barcode 1001");
         Thread.Sleep(Window);
         till.Do("add 1 3");
+        return till;
+    }
+
+    [Fact]
+    public void J9_CardOrderGetsAServiceOrderThatFollowsItsChanges()
+    {
+        using var till = CardOrderKnownToTheService();
         var created = Assert.Single(Orders(till))!;
         Assert.Equal(till.Order(1).Id.ToString(), (string)created["id"]!);
         Assert.Equal(101, (int)created["customer"]!["id"]!);
@@ -37,12 +44,7 @@ public class ReportTests
     [Fact]
     public void J9_CardOrderBilledAfterItsServiceOrderExistsKeepsOneServiceOrder()
     {
-        using var till = new Till();
-        till.Do("new 1");
-        till.Do("add 1 1");
-        till.Do("button 1", "0", "barcode 1001");
-        Thread.Sleep(Window);
-        till.Do("add 1 3");
+        using var till = CardOrderKnownToTheService();
         till.Do("bill 1");
         till.Do("pay 1 1 540");
         till.Do("close 1");
