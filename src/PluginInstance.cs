@@ -115,9 +115,9 @@ namespace PluginInstance
                 // plugin resources.
                 _disposableList.Add(new BindlDbOrders());
 
-                // These checks swallow their own exceptions (CheckPayments and CheckDiscount only
-                // log available choices), so a bad id still lets the plugin start with null
-                // payment fields.
+                // These checks swallow their own exceptions (CheckPayments and CheckDiscount show
+                // the error and log available choices), so a bad id still lets the plugin start with
+                // null payment fields.
                 CheckPin();
                 CheckMainCash();
                 CheckDiscount();
@@ -177,8 +177,7 @@ namespace PluginInstance
 
                 BindlPayment = fullList.FirstOrDefault(i => i.Id == PluginSettingsHelper.ExternalPaymentId);
                 BindlExternalBonusPayment = fullList.FirstOrDefault(i => i.Id == PluginSettingsHelper.ExternalBonusPaymentId);
-                // Takes the first plugin payment type whose id differs from BonusPaymentId.
-                BindlLoyaltyPayment = bindlPayments.FirstOrDefault(i => i.Id != PluginSettingsHelper.BonusPaymentId);
+                BindlLoyaltyPayment = bindlPayments.FirstOrDefault(i => i.Id == PluginSettingsHelper.BonusPaymentId);
 
                 // All three payment types must resolve, otherwise an exception is thrown and
                 // caught below only to log the lists.
@@ -188,8 +187,9 @@ namespace PluginInstance
                 throw new Exception(bindlPayments == null || bindlPayments.Count == 0 ? "Не найдены типы оплаты Bindl" :
                     BindlPayment == null ? "Не найден тип оплаты для оплаты заказов" : "Не найден тип оплаты для списания балов");
             }
-            catch (Exception)
+            catch (Exception ex)
             { 
+                PluginContext.Operations.AddErrorMessage(ex.Message, Sender);
                 PrintPayments();
             }
         }
@@ -220,12 +220,13 @@ namespace PluginInstance
             try
             {
                 // TryGetDiscountTypeById returns null for an unknown id; that is turned into an
-                // exception only so the catch logs candidate discounts.
+                // exception so the catch shows it and logs candidate discounts.
                 if (PluginContext.Operations.TryGetDiscountTypeById(PluginSettingsHelper.FlexibleDiscountId) == null)
                     throw new Exception("Проверьте корректность guid скидки в конфигурационном файле");
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                PluginContext.Operations.AddErrorMessage(ex.Message, Sender);
                 PrintDiscount();
             }
         }
@@ -259,11 +260,13 @@ namespace PluginInstance
         /// </summary>
         private void SendStopListAndProducts()
         {
-            // Removed objects are not disposed here.
+            // The previous timer is disposed before the new one replaces it; the stop-list
+            // observer is one shared instance and stays subscribed.
             if (_disposableList.Contains(_bindlTimer))
                 _disposableList.Remove(_bindlTimer);
             if (_disposableList.Contains(_stopList))
                 _disposableList.Remove(_stopList);
+            _bindlTimer?.Dispose();
 
             _stopList = StopListObserver.Initialize();
             // The BindlTimer constructor starts both timers immediately with zero due time, so

@@ -81,6 +81,18 @@ public class LoyaltyTests
     }
 
     [Fact]
+    public void J6_ServiceOrderDiscountIsRecomputedAtTheBillAndSent()
+    {
+        using var till = new Till();
+        var id = till.AppOrder("Иван", "79001110001", 3, false, (Till.Pizza, 1, 450));
+        till.Do("menu 2");
+        till.Do("add 1 3 2");
+        till.Do("bill 1");
+        Assert.Equal(75m, till.Order(1).AppliedDiscounts.Single().DiscountSum);
+        Assert.Equal(75m, (decimal)till.ServiceOrder(id)["discountSum"]!);
+    }
+
+    [Fact]
     public void J6_BonusCardLeavesOrderAndBilledOrderIsRefused()
     {
         using var till = new Till();

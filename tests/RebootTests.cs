@@ -9,6 +9,7 @@ public class RebootTests
     public void J17_RebootStartsCleanAndQuitLeavesNothingRunning()
     {
         using var till = new Till(config => config["UpdateOrdersTimeout"] = 6, sessionOpen: true);
+        till.Do("session");
         till.Do("reboot");
         Assert.True(till.Shown("WARNING", "Плагин Bindl перезагружается"));
         Assert.Equal(2, till.Terminal.MenuButtons.Count);

@@ -90,4 +90,20 @@ public class ServiceOrderTests
 
         Assert.Equal("Bindl онлайн-оплата", Assert.Single(till.Order(4).PaymentList).Type.Name);
     }
+
+    [Fact]
+    public void J13_QueuedChangesKeepApartOrdersWhoseDigitsMatch()
+    {
+        using var till = new Till();
+        var first = till.AppOrder("Мария", "79001110002", 3, false, (Till.Lemonade, 1, 150));
+        var second = till.AppOrder("Мария", "79001110002", 4, false, (Till.Lemonade, 1, 150));
+        till.Do("menu 2");
+        // The first change holds the second order's server id as a price.
+        till.Admin("admin/updates", new JsonObject { ["idServer"] = first, ["items"] = new JsonArray(new JsonObject { ["productId"] = Till.Salad, ["amount"] = 1, ["price"] = second }) });
+        till.Admin("admin/updates", new { idServer = second, status = "CANCELED" });
+        till.Do("menu 2");
+
+        Assert.Equal("Салат Цезарь", till.Order(1).ItemList.Where(i => !i.Deleted).Cast<ProductItem>().Single().Product.Name);
+        Assert.EndsWith("(ЗАКАЗ ОТМЕНЕН)", till.Order(2).GuestList[0].Name);
+    }
 }

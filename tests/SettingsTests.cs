@@ -25,6 +25,17 @@ public class SettingsTests
     }
 
     [Fact]
+    public void J2_WrongTokenIsNoDataAndANewOneReachesTheOrderCalls()
+    {
+        using var till = new Till(config => config["ApiToken"] = "old-token");
+        Assert.True(till.Shown("NOTIFICATION", "Bindl плагин успешно запущен!"));
+        till.AppOrder("Мария", "79001110002", 3, false, (Till.Lemonade, 1, 150));
+        till.Do("menu 1", "ApiToken=standin-token-7f3a", "");
+        till.Do("menu 2");
+        Assert.Single(till.Terminal.Orders);
+    }
+
+    [Fact]
     public void J2_NomenclatureTimeoutReArmsOnlyItsTimer()
     {
         using var till = new Till(sessionOpen: true);
@@ -42,6 +53,14 @@ public class SettingsTests
         till.Do("menu 1", "ExternalPaymentId=" + unknown, "");
         Assert.Equal(unknown, (string)File(till)["ExternalPaymentId"]!);
         Assert.True(till.Shown("ERROR", "Конфигурационный файл плагина заполнен некорректно"));
+    }
+
+    [Fact]
+    public void J2_EditedBonusPaymentIdResolvesItsPaymentType()
+    {
+        using var till = new Till(config => config["BonusPaymentId"] = Guid.NewGuid().ToString());
+        till.Do("menu 1", "BonusPaymentId=88888888-0000-0000-0000-000000000002", "");
+        Assert.False(till.Shown("ERROR", "Конфигурационный файл плагина заполнен некорректно"));
     }
 
     [Fact]

@@ -26,7 +26,7 @@ public class StopListTests
         using var till = new Till(sessionOpen: true);
         Assert.Equal(1, Reports(till));
         till.Do("stoplist 3 1");
-        Assert.Equal(new[] { (Till.Lemonade, false, 1m) }, Report(till, 1));
+        Assert.Equal(new[] { (Till.Lemonade, true, 1m) }, Report(till, 1));
         till.Do("stoplist 1 0");
         Assert.Equal(new[] { (Till.Pizza, false, 0m) }, Report(till, 2));
         till.Do("stoplist 4 5");

@@ -24,7 +24,7 @@ namespace PluginInstance.Api
         private TimeSpan _timeOut;
         private HttpClient _httpClient;
 
-        private readonly string _token = PluginSettingsHelper.ApiToken;
+        private string _token => PluginSettingsHelper.ApiToken;
         private readonly string _endpoint = PluginSettingsHelper.Endpoint;
 
         public BindlApiClient()
@@ -147,11 +147,11 @@ namespace PluginInstance.Api
 
                     return null;
                 }
-                // A 401 shows a message but does not throw, so its body is still returned to the
-                // caller as if it were data.
+                // A 401 shows a message and yields null, like a 404, so its body is never read as data.
                 if (response.StatusCode == HttpStatusCode.Unauthorized)
                 {
                     PluginContext.Operations.AddErrorMessage("Проверьте корректность токена в конфигурационном файле", "Bindl Plugin", TimeSpan.FromSeconds(15));
+                    return null;
                 }
                 else if (!response.IsSuccessStatusCode)
                 {
@@ -308,8 +308,7 @@ namespace PluginInstance.Api
         {
             var url = "v2/orders/list";
 
-            // These order endpoints also send the token in the request body, using the value
-            // captured at construction, which UpdateHttpClient does not refresh.
+            // These order endpoints also send the current token in the request body.
             var result = Request(url, _post, new BindlTokenRequest(_token)).Result;
             if (string.IsNullOrEmpty(result))
             {

@@ -121,9 +121,9 @@ namespace PluginInstance.DB
 
         public static BindlOrder Get(BindlOrder bindlOrder)
         {
-            // If nothing matches, null is passed to DeserializeObject.
+            // If nothing matches, null is returned.
             if (_bindlOrders?.GetAllEntities() != null)
-                return JsonConvert.DeserializeObject<BindlOrder>(_bindlOrders.GetAllEntities().FirstOrDefault(i => !string.IsNullOrEmpty(i) && i.Contains(bindlOrder.Id)));
+                return _bindlOrders.GetAllEntities().FirstOrDefault(i => !string.IsNullOrEmpty(i) && i.Contains(bindlOrder.Id)) is string json ? JsonConvert.DeserializeObject<BindlOrder>(json) : null;
 
             return null;
         }
@@ -177,10 +177,11 @@ namespace PluginInstance.DB
         public static void AddOrUpdateWaitingUpdateOrder(BindlOrder bindlOrder)
         {
             // An entry matches on either the local id or the server id, so an order that gains a
-            // server id later still replaces its earlier waiting copy.
+            // server id later still replaces its earlier waiting copy. The server id is compared as
+            // a value, since its digits can appear anywhere in another entry's text.
             var id = _waitingUpdate?.GetAll()?.FirstOrDefault(i => !string.IsNullOrEmpty(i.Value) && 
             ((!string.IsNullOrEmpty(bindlOrder?.Id) && i.Value.Contains(bindlOrder.Id)) ||
-            (!string.IsNullOrEmpty(bindlOrder?.IdServer?.ToString()) && i.Value.Contains(bindlOrder?.IdServer.ToString())))).Key;
+            (!string.IsNullOrEmpty(bindlOrder?.IdServer?.ToString()) && JsonConvert.DeserializeObject<BindlOrder>(i.Value).IdServer == bindlOrder.IdServer))).Key;
 
             if (id != null && id != Guid.Empty)
                 _waitingUpdate?.Remove((Guid)id);
@@ -194,7 +195,7 @@ namespace PluginInstance.DB
             // address them.
             var id = _waitingUpdate?.GetAll()?.FirstOrDefault(i => i.Key != Guid.Empty && !string.IsNullOrEmpty(i.Value) &&
             ((bindlOrder?.Id != null && i.Value.Contains(bindlOrder?.Id)) ||
-            (bindlOrder?.IdServer != null && i.Value.Contains(bindlOrder?.IdServer.ToString())))).Key;
+            (bindlOrder?.IdServer != null && JsonConvert.DeserializeObject<BindlOrder>(i.Value).IdServer == bindlOrder.IdServer))).Key;
 
             if (id != null && id != Guid.Empty)
                 _waitingUpdate?.Remove((Guid)id);

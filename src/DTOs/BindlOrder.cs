@@ -112,11 +112,9 @@ namespace PluginInstance.DTOs
             Payments = GetPayments(order.Payments);
             Status = GetBindlOrderStatus(order, bindlOrder);
             ExternalData = bindlOrder?.ExternalData == null ? new List<ExternalData>() : new List<ExternalData>(bindlOrder.ExternalData);
-            // bindlOrder is dereferenced directly here, so despite the null-conditional uses
-            // above, a null bindlOrder throws at this point.
-            DiscountSum = bindlOrder.DiscountSum > 0 ? bindlOrder.DiscountSum : GetDiscounts(order);
-            BonusSum = bindlOrder.BonusSum > 0 ? bindlOrder.BonusSum : GetBonuses(order);
-            ResultSum = bindlOrder.ResultSum > 0 ? bindlOrder.ResultSum : GetResultSum(order);
+            DiscountSum = bindlOrder?.DiscountSum > 0 ? bindlOrder.DiscountSum : GetDiscounts(order);
+            BonusSum = bindlOrder?.BonusSum > 0 ? bindlOrder.BonusSum : GetBonuses(order);
+            ResultSum = bindlOrder?.ResultSum > 0 ? bindlOrder.ResultSum : GetResultSum(order);
         }
 
         /// <summary>

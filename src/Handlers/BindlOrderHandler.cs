@@ -110,7 +110,7 @@ namespace PluginInstance.Handlers
         /// Applies the card discount before the bill is printed. Orders whose external data marks
         /// them as Bindl orders are handed to DiscountHelper. Other orders are priced by the
         /// service from the card and their items. The isRouding flag is passed on only by the
-        /// currency-settings retry.
+        /// currency-settings retry, which rounds the discount to whole units once.
         /// </summary>
         public static void AddDiscountBeforeBillOrder(IOrder order, IOperationService os, BindlCardInfo cardInfo, string cardNumber, bool isRouding = false)
         {
@@ -125,7 +125,7 @@ namespace PluginInstance.Handlers
                     // changed the discount.
                     if (DiscountHelper.TryUpdateDiscount(order, os, out currentBindlOrder))
                     {
-                        SendUpdateByOrder(os.GetOrderById(order.Id), currentBindlOrder);
+                        SendUpdateByOrder(os.GetOrderById(order.Id), new BindlOrder(os.GetOrderById(order.Id), currentBindlOrder));
                     }
                     return;
                 }
@@ -203,7 +203,7 @@ namespace PluginInstance.Handlers
                     OrderObserver.LastChanges.Remove(order.Id);
                     OrderObserver.LastChanges.Add(order.Id, DateTime.Now);
 
-                    session.AddFlexibleSumDiscount(Math.Abs(getPayment.DiscountSum), discount, order);
+                    session.AddFlexibleSumDiscount(isRouding ? decimal.Round(Math.Abs(getPayment.DiscountSum)) : Math.Abs(getPayment.DiscountSum), discount, order);
 
                     os.SubmitChanges(session, PluginInstance.Credentials);
 
@@ -224,7 +224,7 @@ namespace PluginInstance.Handlers
                         if (currentBindlOrder != null)
                         {
                             BindlDbOrders.AddOrUpdate(currentBindlOrder);
-                            BindlOrdersFromApi.Remove(currentBindlOrder);
+                            BindlOrdersFromApi.RemoveAll(i => i.Id == currentBindlOrder.Id);
                             BindlOrdersFromApi.Add(currentBindlOrder);
                         }
                     }
@@ -232,11 +232,12 @@ namespace PluginInstance.Handlers
 
                 OrderProcessing = false;
             }
-            catch (ArgumentOutOfRangeException ex) when (ex.Message.Contains("doesn't fit for the currency settings"))
+            catch (ArgumentOutOfRangeException ex) when (!isRouding && ex.Message.Contains("doesn't fit for the currency settings"))
             {
                 if (PluginSettingsHelper.FullLog)
                     PluginContext.Log.Error("Error added discount.", ex);
 
+                OrderProcessing = false;
                 AddDiscountBeforeBillOrder(order, os, cardInfo, cardNumber, true);
             }
             catch (EntityAlreadyInUseException)
@@ -640,9 +641,14 @@ namespace PluginInstance.Handlers
                 PluginContext.Log.Info($"{(isDelivery ? "Delivery" : "Common")} order {iikoOrder.Number} (id: {iikoOrder.Id}) created.");
 
 
-                // A created till order that the service does not accept is logged as an error, but
-                // the till order is kept.
-                var tempBindlOrder = PluginInstance.ApiClient.SendUpdateByOrder(newBindlOrder) ?? throw new Exception("Error sending order to Bindl.");
+                // A created till order that the service does not accept is logged as an error and
+                // queued as a waiting update, so the next poll binds it instead of creating another.
+                var tempBindlOrder = PluginInstance.ApiClient.SendUpdateByOrder(newBindlOrder);
+                if (tempBindlOrder == null)
+                {
+                    BindlDbOrders.AddOrUpdateWaitingUpdateOrder(newBindlOrder);
+                    throw new Exception("Error sending order to Bindl.");
+                }
 
 
                 // The cached entry is matched by server id, because before creation the service
@@ -734,7 +740,8 @@ namespace PluginInstance.Handlers
                     }
 
                     AddPaymentToOrder(ref newBindlOrder);
-                    newBindlOrder = PluginInstance.ApiClient.SendUpdateByOrder(newBindlOrder);
+                    // If the service gives no reply, the local copy is kept.
+                    newBindlOrder = PluginInstance.ApiClient.SendUpdateByOrder(newBindlOrder) ?? newBindlOrder;
                     BindlOrdersFromApi.RemoveAll(i => i.Id == newBindlOrder.Id);
                     BindlOrdersFromApi.Add(newBindlOrder);
                     BindlDbOrders.RemoveWaitingUpdateOrder(bindlOrder);

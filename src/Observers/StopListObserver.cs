@@ -119,13 +119,13 @@ namespace PluginInstance.Observers
                         }
                         if (changes.ChangedProducts.Length != 0)
                         {
-                            // For changed products the amount is already the new one. At most 1 is
-                            // reported as blocked, even when exactly 1 unit remains.
+                            // For changed products the amount is already the new one. At most 1 left
+                            // is reported, allowed for sale only while a unit remains.
                             foreach (var product in changes.ChangedProducts.Where(p => _productRemainingAmount[p] <= 1))
                             {
                                 productList.ProductsStopList.Add(new StopListProduct
                                 {
-                                    AllowedForSale = false,
+                                    AllowedForSale = _productRemainingAmount[product] > 0,
                                     ProductId = product.Id,
                                     Amount = _productRemainingAmount[product]
                                 });

@@ -106,11 +106,10 @@ public class PaymentProcessor : MarshalByRefObject, IPaymentProcessor, IDisposab
                 ? "Guest not found or incorect card number. Response from Bindl is null."
                 : $"Get bonuses info about current client. Max bonuses to spent: {response.BonusesToSpent}");
 
-            // With a null response the item also stays unchanged; only the log records that the
-            // guest was not found.
+            // A null response goes to the catch block, which removes the unchecked payment item.
             if (response == null)
             {
-                return;
+                throw new Exception("Response from Bindl is null.");
             }
 
             operationService.AddNotificationMessage($"Бонусы доступные к списанию для текущего заказа: {response.BonusesToSpent}", "Bindl Plugin");

@@ -187,7 +187,7 @@ namespace PluginInstance.Services
                     paymentTypes.FirstOrDefault(p => p.Id == PluginSettingsHelper.ExternalBonusPaymentId);
             
                 PluginInstance.BindlLoyaltyPayment =
-                    serverPaymentTypes.FirstOrDefault(p => p.Id != PluginSettingsHelper.BonusPaymentId);
+                    serverPaymentTypes.FirstOrDefault(p => p.Id == PluginSettingsHelper.BonusPaymentId);
             }
         }
     }

@@ -35,13 +35,15 @@ public static class LoyaltyServer
             await next();
         });
 
-        // Reads the JSON body, then runs the handler under the one state lock.
+        // Reads the JSON body, then runs the handler under the one state lock; the v2/orders calls
+        // must also carry the token in the body.
         void Post(string pattern, Func<HttpContext, JsonNode?, IResult> handle) =>
             app.MapPost(pattern, async (HttpContext ctx) =>
             {
                 JsonNode? body;
                 try { body = await JsonNode.ParseAsync(ctx.Request.Body); }
                 catch (JsonException) { return Error(400, "bad json"); }
+                if (ctx.Request.Path.StartsWithSegments("/v2/orders") && Str(body?["token"]) != s.Token) return Error(401, "unauthorized");
                 lock (s) return handle(ctx, body);
             });
 
