@@ -88,6 +88,7 @@ namespace PluginInstance.Helpers
             var bindlOrderAllItems = bindlOrder.Items.Where(i => Guid.TryParse(i?.Id, out _)).ToList();
 
             var needSaveContext = false;
+            var readdedItems = new List<Item>();
 
             // Only lines that were never printed, or are still in Added status, are changed.
             // Printed ones stay as they are.
@@ -108,7 +109,7 @@ namespace PluginInstance.Helpers
                     needSaveContext = UpdateCompoundItem(order, priceCategory, orderGuestItem, compoundItem, editSession) || needSaveContext;
                 }
                 //Обновляем информацию по позиции
-                else if (!(bindlItem.Amount == item.Amount && bindlItem.Price == item.ResultSum))
+                else if (!(bindlItem.Amount == item.Amount && bindlItem.Price == item.Price))
                 {
                     editSession.DeleteOrderItem(
                         PluginContext.Operations.GetOrderById(order.Id),
@@ -131,6 +132,7 @@ namespace PluginInstance.Helpers
                         }
                     }
 
+                    readdedItems.Add(bindlItem);
                     needSaveContext = true;
                 }
             }
@@ -138,6 +140,9 @@ namespace PluginInstance.Helpers
             if (needSaveContext)
             {
                 PluginContext.Operations.SubmitChanges(editSession, PluginInstance.Credentials);
+                // A re-added line takes the id of the new POS item, so the next sync still matches it.
+                var actualItems = PluginContext.Operations.GetOrderById(order.Id).Items.OfType<IOrderProductItem>().Where(i => !i.Deleted).ToList();
+                readdedItems.ForEach(b => b.Id = actualItems.FirstOrDefault(i => i.Product.Id.ToString() == b.ProductId && bindlOrderAllItems.All(x => x.Id != i.Id.ToString()))?.Id.ToString() ?? b.Id);
             }
         }
 
