@@ -90,4 +90,24 @@ public class ServiceOrderTests
 
         Assert.Equal("Bindl онлайн-оплата", Assert.Single(till.Order(4).PaymentList).Type.Name);
     }
+
+    [Fact]
+    public void J13_ChangedOrderKeepsEachLineMatchedToItsPosItem()
+    {
+        using var till = new Till();
+        var id = till.AppOrder("Мария", "79001110002", 3, false, (Till.Pizza, 1, 450), (Till.Lemonade, 2, 150));
+        till.Do("menu 2");
+        var lemonade = till.Order(1).ItemList[1].Id;
+        var items = till.ServiceOrder(id)["items"]!.DeepClone().AsArray();
+        items[0]!["amount"] = 2;
+        items.Add(new JsonObject { ["productId"] = Till.Pizza, ["amount"] = 1, ["price"] = 450 });
+        items.Add(new JsonObject { ["productId"] = Guid.NewGuid().ToString(), ["amount"] = 1, ["price"] = 100 });
+        till.Admin("admin/updates", new JsonObject { ["idServer"] = id, ["items"] = items });
+        till.Do("menu 2");
+
+        var live = till.Order(1).ItemList.Where(i => !i.Deleted).Cast<ProductItem>().ToList();
+        Assert.Equal(new[] { ("Лимонад", 2m), ("Пицца Маргарита", 1m), ("Пицца Маргарита", 2m) }, live.Select(i => (i.Product.Name, i.Amount)));
+        Assert.Equal(lemonade, live[0].Id);
+        Assert.Equal(live.Select(i => i.Id.ToString()).Order(), till.ServiceOrder(id)["items"]!.AsArray().Select(i => (string)i!["id"]!).Order());
+    }
 }

@@ -228,12 +228,17 @@ namespace PluginInstance.Helpers
                 var needSaveContext = false;
                 var currentItems = new List<Item>();
                 // Lines with a null Id are treated as new. The product lookup throws if ProductId
-                // is not a Guid, and product is null if it is missing from the active list.
-                foreach (var item in bindlOrder.Items.Where(i => i.Id == null))
+                // is not a Guid. A line whose product is missing from the active list is dropped.
+                foreach (var item in bindlOrder.Items.Where(i => i.Id == null).ToList())
                 {
                     var priceCategory = PluginContext.Operations.GetHostTerminalsGroup().PriceCategory;
 
                     var product = stopListProducts.FirstOrDefault(i => i.Id == Guid.Parse(item.ProductId));
+                    if (product == null)
+                    {
+                        bindlOrder.Items.Remove(item);
+                        continue;
+                    }
                     var size = product.TryGetDisabledSizes()?.FirstOrDefault();
                     var compoundItemTemplate = product?.Template;
                     var guest = order.Guests.First();
@@ -265,10 +270,10 @@ namespace PluginInstance.Helpers
                 var currentOled = new List<Item>();
                 foreach (var item in currentItemsCopy)
                 {
-                    // Lines that have no Id are matched to the first POS item with the same
-                    // product. Two new lines of the same product can therefore get the same id.
-                    var itemProduct = order.Items.OfType<IOrderProductItem>().FirstOrDefault(i => i.Id.ToString() == item.Id || (string.IsNullOrEmpty(item.Id) && i.Product.Id.ToString() == item.ProductId));
-                    var compundItem = order.Items.OfType<IOrderCompoundItem>().FirstOrDefault(i => i.Id.ToString() == item.Id || (string.IsNullOrEmpty(item.Id) && i.PrimaryComponent.Product.Id.ToString() == item.ProductId));
+                    // Lines that have no Id are matched to the first live POS item with the same
+                    // product that no line holds yet.
+                    var itemProduct = order.Items.OfType<IOrderProductItem>().FirstOrDefault(i => i.Id.ToString() == item.Id || (string.IsNullOrEmpty(item.Id) && !i.Deleted && i.Product.Id.ToString() == item.ProductId && currentItemsCopy.All(x => x.Id != i.Id.ToString())));
+                    var compundItem = order.Items.OfType<IOrderCompoundItem>().FirstOrDefault(i => i.Id.ToString() == item.Id || (string.IsNullOrEmpty(item.Id) && !i.Deleted && i.PrimaryComponent.Product.Id.ToString() == item.ProductId && currentItemsCopy.All(x => x.Id != i.Id.ToString())));
                     if (itemProduct == null && compundItem == null)
                     {
                         throw new Exception($"Failed added product to order {order.Number}.");
