@@ -70,10 +70,10 @@ namespace PluginInstance.Helpers
             catch (ArgumentOutOfRangeException ex) when (ex.Message.Contains("doesn't fit for the currency settings")) //попытка создания выходящей за размеры скидки
             {
                 if (PluginSettingsHelper.FullLog) PluginContext.Log.Error("Error when try add discount. Change sum for add and trying again.", ex);
-                // The currency settings rejected the sum. The call is retried with a fresh order,
-                // its own session, and the sum rounded to whole units, for example 123.45 becomes
-                // 123.
-                return TryAddDiscount(ref bindlOrder, PluginContext.Operations.GetOrderById(order.Id), null, true);
+                // The currency settings rejected the sum. The call is retried once with a fresh
+                // order, its own session, and the sum rounded to whole units, for example 123.45
+                // becomes 123. A rejected whole-unit sum returns false.
+                return !isRouding && TryAddDiscount(ref bindlOrder, PluginContext.Operations.GetOrderById(order.Id), null, true);
             }
         }
 
@@ -166,9 +166,10 @@ namespace PluginInstance.Helpers
             catch (ArgumentOutOfRangeException ex) when (ex.Message.Contains("doesn't fit for the currency settings")) //попытка создания выходящей за размеры скидки
             {
                 if (PluginSettingsHelper.FullLog) PluginContext.Log.Error("Error update discount.", ex);
-                // The rounded sum was rejected, so the whole recalculation is retried with
-                // whole-unit rounding.
-                return TryUpdateDiscount(order, os, out bindlOrder, true);
+                // The rounded sum was rejected, so the whole recalculation is retried once with
+                // whole-unit rounding. A rejected whole-unit sum returns false.
+                bindlOrder = null;
+                return !isRouding && TryUpdateDiscount(order, os, out bindlOrder, true);
             }
         }
     }

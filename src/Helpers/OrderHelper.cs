@@ -157,7 +157,7 @@ namespace PluginInstance.Helpers
 					}
 				}
 			}
-			catch (ArgumentOutOfRangeException ex) when (ex.Message.Contains("doesn't fit for the currency settings"))
+			catch (ArgumentOutOfRangeException ex) when (!isRouding && ex.Message.Contains("doesn't fit for the currency settings"))
 			{
 				if (PluginSettingsHelper.FullLog)
 				{
@@ -252,7 +252,7 @@ namespace PluginInstance.Helpers
 					}
 				}
 			}
-			catch (ArgumentOutOfRangeException ex) when (ex.Message.Contains("doesn't fit for the currency settings"))
+			catch (ArgumentOutOfRangeException ex) when (!isRouding && ex.Message.Contains("doesn't fit for the currency settings"))
 			{
 				if (PluginSettingsHelper.FullLog)
 				{
