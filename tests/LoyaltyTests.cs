@@ -96,6 +96,20 @@ public class LoyaltyTests
     }
 
     [Fact]
+    public void J6_AppOrderWithNoItemsLeftIsBilledWithoutError()
+    {
+        using var till = new Till();
+        var id = till.AppOrder("Иван", "79001110001", 4, false, (Till.Lemonade, 1, 150));
+        till.Do("menu 2");
+        till.Admin("admin/updates", new { idServer = id, items = Array.Empty<object>() });
+        till.Do("menu 2");
+        till.Do("bill 1");
+
+        Assert.Equal(0m, till.Order(1).AppliedDiscounts.Single().DiscountSum);
+        Assert.False(till.Shown("ERROR", "Не удалось проверить и добавить скидку"));
+    }
+
+    [Fact]
     public void J7_CardOrderOpensThePaymentScreenOnlyAfterTheBill()
     {
         using var till = new Till();

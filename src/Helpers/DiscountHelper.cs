@@ -122,7 +122,8 @@ namespace PluginInstance.Helpers
                     .OfType<IOrderProductItem>()
                     .FirstOrDefault(i => !i.Deleted && i.Id == discItem.Key);
 
-                decimal.Round(discItem.Value * 100 / (discountItems.ResultSum + discItem.Value), 0);
+                if (discountItems != null)
+                    decimal.Round(discItem.Value * 100 / (discountItems.ResultSum + discItem.Value), 0);
 
                 if (externalData is null ||
                     externalData.DiscountPercent == 0 ||
@@ -153,9 +154,9 @@ namespace PluginInstance.Helpers
                 os.SubmitChanges(editSession, PluginInstance.Credentials);
 
                 // The applied sum is read back after submit, so the external order stores the
-                // value the front actually applied.
+                // value the front actually applied, or zero when no discount is left.
                 var resultDiscount = os.GetOrderById(order.Id)!.AppliedDiscounts
-                    .FirstOrDefault(d => d.Discount.DiscountType.Id == PluginSettingsHelper.FlexibleDiscountId).DiscountSum;
+                    .FirstOrDefault(d => d.Discount.DiscountType.Id == PluginSettingsHelper.FlexibleDiscountId)?.DiscountSum ?? 0;
 
                 // меняем данные внутри кастомного заказа
                 bindlOrder.DiscountSum = resultDiscount;
