@@ -57,6 +57,24 @@ public class ServiceOrderTests
     }
 
     [Fact]
+    public void J12_RequiredModifiersReachEachMinimum()
+    {
+        const string extras = "33333333-0000-0000-0000-000000000002", parmesan = "44444444-0000-0000-0000-000000000013", crust = "44444444-0000-0000-0000-000000000014";
+        using var till = new Till(terminal: t =>
+        {
+            t["productGroups"]!.AsArray().Add(new JsonObject { ["id"] = extras, ["name"] = "Добавки" });
+            t["products"]![0]!["groupModifiers"]!.AsArray().Add(JsonNode.Parse($$"""{ "groupId": "{{extras}}", "minimumAmount": 2, "maximumAmount": 2, "items": [ { "productId": "{{parmesan}}", "defaultAmount": 1, "minimumAmount": 0, "maximumAmount": 2 } ] }"""));
+            t["products"]![1]!["simpleModifiers"] = JsonNode.Parse($$"""[ { "productId": "{{parmesan}}", "defaultAmount": 0, "minimumAmount": 1, "maximumAmount": 3 }, { "productId": "{{crust}}", "defaultAmount": 0, "minimumAmount": 2, "maximumAmount": 2 } ]""");
+        });
+        till.AppOrder("Мария", "79001110002", 3, false, (Till.Pizza, 1, 450), (Till.Salad, 1, 320));
+        till.Do("menu 2");
+
+        var items = till.Order(1).ItemList;
+        Assert.Equal(new[] { ("Соус томатный", 1m), ("Пармезан", 2m) }, items[0].Modifiers.Select(m => (m.Product.Name, m.Amount)));
+        Assert.Equal(new[] { ("Пармезан", 1m), ("Сырный бортик", 2m) }, items[1].Modifiers.Select(m => (m.Product.Name, m.Amount)));
+    }
+
+    [Fact]
     public void J13_ServiceChangesReachPosOrders()
     {
         using var till = new Till();

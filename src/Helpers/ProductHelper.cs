@@ -321,13 +321,13 @@ namespace PluginInstance.Helpers
 
                 foreach (var modifier in group.Items)
                 {
-                    // Top up only while the sum of chosen amounts in this item is below the group
-                    // minimum. The sum covers every group already added, not just this one.
-                    // Example: minimum 2, one default of 1 chosen, so 1 more is needed.
-                    if (item.GroupModifiers.Select(x => x.Amount).Sum() < group.MinimumAmount && (group.MinimumAmount - item.GroupModifiers.Select(x => x.Amount).Sum() > 0))
+                    // Top up only while the sum of chosen amounts in this group is below the group
+                    // minimum. The modifier is raised to the minimum less what the group's other
+                    // modifiers hold. Example: minimum 2, one default of 1 chosen, so it becomes 2.
+                    if (item.GroupModifiers.Where(x => x.GroupId == group.ProductGroup.Id).Select(x => x.Amount).Sum() < group.MinimumAmount && (group.MinimumAmount - item.GroupModifiers.Where(x => x.GroupId == group.ProductGroup.Id).Select(x => x.Amount).Sum() > 0))
                     {
-                        var requierdAmount = group.MinimumAmount - item.GroupModifiers.Select(x => x.Amount).Sum();
-                        // The shortfall is capped at this modifier's own maximum, so it may stay
+                        var requierdAmount = group.MinimumAmount - item.GroupModifiers.Where(x => x.GroupId == group.ProductGroup.Id && x.ProductId != modifier.Product.Id).Select(x => x.Amount).Sum();
+                        // The amount is capped at this modifier's own maximum, so it may stay
                         // below the group minimum when every modifier has a small maximum. The
                         // loop then goes on to the next modifier.
                         requierdAmount = requierdAmount > modifier.MaximumAmount ? modifier.MaximumAmount : requierdAmount;
@@ -348,12 +348,11 @@ namespace PluginInstance.Helpers
                 else if (modifier.MinimumAmount > 0)
                     item.SimpleModifiers.Add(new ProductSimpleModifier(modifier.Product.Id, modifier.MinimumAmount));
 
-                // The target is the sum of the minimums of all simple modifiers, not of this one
-                // alone. Example: minimums 1 and 2 with nothing chosen give 3, capped by this
-                // modifier's maximum.
-                if (item.SimpleModifiers.Select(x => x.Amount).Sum() < simpleModifiers.Select(x => x.MinimumAmount).Sum())
+                // The target is this modifier's own minimum. Example: minimum 2 with a default of 1
+                // gives 2, capped by this modifier's maximum.
+                if (item.SimpleModifiers.Where(x => x.ProductId == modifier.Product.Id).Select(x => x.Amount).Sum() < modifier.MinimumAmount)
                 {
-                    var requierdAmount = simpleModifiers.Select(x => x.MinimumAmount).Sum() - item.SimpleModifiers.Select(x => x.Amount).Sum();
+                    var requierdAmount = modifier.MinimumAmount;
                     requierdAmount = requierdAmount > modifier.MaximumAmount ? modifier.MaximumAmount : requierdAmount;
                     if (requierdAmount > 0)
                     {
