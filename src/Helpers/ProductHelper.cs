@@ -106,7 +106,7 @@ namespace PluginInstance.Helpers
                         PluginContext.Operations.GetOrderById(order.Id),
                         item
                     );
-                    needSaveContext = UpdateCompoundItem(order, priceCategory, orderGuestItem, compoundItem, editSession) || needSaveContext;
+                    needSaveContext = UpdateCompoundItem(order, priceCategory, orderGuestItem, compoundItem, editSession, bindlItem) || needSaveContext;
                 }
                 //Обновляем информацию по позиции
                 else if (!(bindlItem.Amount == item.Amount && bindlItem.Price == item.Price))
@@ -606,15 +606,16 @@ namespace PluginInstance.Helpers
             }
         }
 
-        private static bool UpdateCompoundItem(IOrder order, IPriceCategory priceCategory, IOrderGuestItem guest, IOrderCompoundItem compoundItem, IEditSession editSession)
+        private static bool UpdateCompoundItem(IOrder order, IPriceCategory priceCategory, IOrderGuestItem guest, IOrderCompoundItem compoundItem, IEditSession editSession, Item bindlItem)
         {
             bool result = false;
             var product = compoundItem.PrimaryComponent.Product;
 
-            // Rebuilds the compound item with the old size, component price and amount.
+            // Rebuilds the compound item with the old size and the incoming component price and
+            // amount.
             var compoundItemCooking = editSession.AddOrderCompoundItem(product, PluginContext.Operations.GetOrderById(order.Id), guest, compoundItem.Size);
-            var compoundItemPrimaryComponent = editSession.AddPrimaryComponent(product, PluginContext.Operations.GetOrderById(order.Id), compoundItemCooking, compoundItem.PrimaryComponent.ResultSum);
-            editSession.ChangeOrderCookingItemAmount(compoundItem.Amount, compoundItemCooking as IOrderCookingItemStub, order);
+            var compoundItemPrimaryComponent = editSession.AddPrimaryComponent(product, PluginContext.Operations.GetOrderById(order.Id), compoundItemCooking, bindlItem.Price);
+            editSession.ChangeOrderCookingItemAmount(bindlItem.Amount, compoundItemCooking as IOrderCookingItemStub, order);
 
             foreach (var modifier in GetProductSimpleModifiers(product, priceCategory))
             {
