@@ -32,6 +32,15 @@ public class StartTests
         Assert.DoesNotContain("Скидка сотрудника", till.Log);
     }
 
+    [Theory]
+    [InlineData("ExternalPaymentId")]
+    [InlineData("ExternalBonusPaymentId")]
+    public void J1_EmptyPaymentIdShowsIncorrectConfigFile(string setting)
+    {
+        using var till = new Till(config => config[setting] = Guid.Empty.ToString());
+        Assert.True(till.Shown("ERROR", "Конфигурационный файл плагина заполнен некорректно"));
+    }
+
     [Fact]
     public void J18_ExecuteIsLogged()
     {

@@ -233,7 +233,7 @@ namespace PluginInstance.Helpers
                 var configService = (ConfigService)DependencyInjectionHelper.GetService<IConfigService>()!;
                 var value = configService.ConfigManager.GetParameter<Guid>(PluginConfigHelper.ExternalBonusPaymentIdName);
 
-                if (!Guid.TryParse(value.Value.ToString(), out var id) && id != Guid.Empty)
+                if (!Guid.TryParse(value.Value.ToString(), out var id) || id == Guid.Empty)
                 {
                     PluginContext.Operations.AddErrorMessage(Resources.IncorrectСonfigFile, PluginConfigHelper.InstanceName);
                     return configService.ExternalBonusPaymentId.Value;
@@ -249,7 +249,7 @@ namespace PluginInstance.Helpers
                 var configService = (ConfigService)DependencyInjectionHelper.GetService<IConfigService>()!;
                 var value = configService.ConfigManager.GetParameter<Guid>(PluginConfigHelper.ExternalPaymentIdName);
 
-                if (!Guid.TryParse(value.Value.ToString(), out var id) && id != Guid.Empty)
+                if (!Guid.TryParse(value.Value.ToString(), out var id) || id == Guid.Empty)
                 {
                     PluginContext.Operations.AddErrorMessage(Resources.IncorrectСonfigFile, PluginConfigHelper.InstanceName);
                     return configService.ExternalPaymentId.Value;
@@ -267,7 +267,7 @@ namespace PluginInstance.Helpers
 
                 // Before falling back, this asks the terminal whether a discount type with the
                 // parsed id exists.
-                if (!Guid.TryParse(value.Value.ToString(), out var id) && PluginContext.Operations.TryGetDiscountTypeById(id) is null)
+                if (!Guid.TryParse(value.Value.ToString(), out var id) || PluginContext.Operations.TryGetDiscountTypeById(id) is null)
                 {
                     PluginContext.Operations.AddErrorMessage(Resources.IncorrectСonfigFile, PluginConfigHelper.InstanceName);
                     return configService.FlexibleDiscountId.Value;
