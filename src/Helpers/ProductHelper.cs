@@ -149,7 +149,7 @@ namespace PluginInstance.Helpers
         /// <summary>
         /// Remove items
         /// </summary>
-        internal static void RemoveOldItems(ref BindlOrder bindlOrder)
+        internal static void RemoveOldItems(ref BindlOrder bindlOrder, bool isRetry = false)
         {
             try
             {
@@ -194,20 +194,20 @@ namespace PluginInstance.Helpers
                 //Удалили старые позиции в заказе
                 bindlOrder.Items = bindlOrderAllItems;
             }
-            catch (EntityAlreadyInUseException)
+            catch (EntityAlreadyInUseException) when (!isRetry)
             {
                 PluginContext.Log.Error($"EntityAlreadyInUseException. Error Remove items from order. Try again...");
-                // Waits 1 second and retries while the order is locked or changed elsewhere. There
-                // is no retry limit, so a lock that never clears means endless recursion.
+                // Waits 1 second and retries once while the order is locked or changed elsewhere.
+                // A second failure goes to the caller.
                 System.Threading.Thread.Sleep(1000);
-                RemoveOldItems(ref bindlOrder);
+                RemoveOldItems(ref bindlOrder, true);
                 return;
             }
-            catch (EntityModifiedException)
+            catch (EntityModifiedException) when (!isRetry)
             {
                 PluginContext.Log.Error($"EntityModifiedException. Error Remove items from order. Try again...");
                 System.Threading.Thread.Sleep(1000);
-                RemoveOldItems(ref bindlOrder);
+                RemoveOldItems(ref bindlOrder, true);
                 return;
             }
         }
@@ -216,7 +216,7 @@ namespace PluginInstance.Helpers
         /// Add item to order
         /// </summary>
         /// <param name="bindlOrder"></param>
-        internal static void AddNewItems(ref BindlOrder bindlOrder)
+        internal static void AddNewItems(ref BindlOrder bindlOrder, bool isRetry = false)
         {
             try
             {
@@ -289,11 +289,11 @@ namespace PluginInstance.Helpers
                 // from the matched list.
                 bindlOrder.Items = new List<Item>(currentOled);
             }
-            catch (EntityAlreadyInUseException)
+            catch (EntityAlreadyInUseException) when (!isRetry)
             {
                 PluginContext.Log.Error($"EntityAlreadyInUseException. Error add new item to order. Try again...");
                 System.Threading.Thread.Sleep(1000);
-                AddNewItems(ref bindlOrder);
+                AddNewItems(ref bindlOrder, true);
                 return;
             }
         }
