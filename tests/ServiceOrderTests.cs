@@ -25,6 +25,8 @@ public class ServiceOrderTests
         Assert.Equal(1090m, Assert.Single(order.PaymentList).Sum);
         Assert.Equal(table, (int)till.CardData(1)!["idServer"]!);
         Assert.Equal(order.Id.ToString(), (string)till.ServiceOrder(table)["id"]!);
+        Assert.True(till.Shown("NOTIFICATION", "Номер заказа 1. Заказ оплачен онлайн"));
+        Assert.False(till.Shown("NOTIFICATION", "Номер заказа 2. Заказ оплачен онлайн"));
 
         var half = till.Order(2);
         Assert.Equal(1, half.TableList.Single().Number);

@@ -140,11 +140,10 @@ namespace PluginInstance.Helpers
 						// Each helper gets a fresh copy of the order, since the object returned by
 						// submit does not reflect later edits.
 						bool discount = DiscountHelper.TryAddDiscount(ref bindlOrder, PluginContext.Operations.GetOrderById(order.Id), null, isRouding);
-						PaymentHelper.TryAddPayment(ref bindlOrder, PluginContext.Operations.GetOrderById(order.Id), null, isRouding);
+						bool payment = PaymentHelper.TryAddPayment(ref bindlOrder, PluginContext.Operations.GetOrderById(order.Id), null, isRouding);
 						PluginContext.Operations.AddClientToOrder(order, clientForBindlOrder, PluginInstance.Credentials);
-						// The online-payment notice depends on the discount result, not on whether
-						// a payment was added.
-						if (discount)
+						// The online-payment notice depends on whether a payment was added.
+						if (payment)
 						{
 							PluginContext.Operations.AddNotificationMessage(string.Format("{0}: Создан новый заказ на стол. Номер заказа {1}. Заказ оплачен онлайн, не забудьте закрыть его в iikoFront!", "Bindl Plugin", order.Number), "Bindl Plugin");
 						}
