@@ -10,6 +10,7 @@ public class RebootTests
     {
         using var till = new Till(config => config["UpdateOrdersTimeout"] = 6, sessionOpen: true);
         till.Do("session");
+        Thread.Sleep(6000); // the polls of both openings end before the reboot
         till.Do("reboot");
         Assert.True(till.Shown("WARNING", "Плагин Bindl перезагружается"));
         Assert.Equal(2, till.Terminal.MenuButtons.Count);

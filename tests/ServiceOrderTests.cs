@@ -25,6 +25,8 @@ public class ServiceOrderTests
         Assert.Equal(1090m, Assert.Single(order.PaymentList).Sum);
         Assert.Equal(table, (int)till.CardData(1)!["idServer"]!);
         Assert.Equal(order.Id.ToString(), (string)till.ServiceOrder(table)["id"]!);
+        Assert.True(till.Shown("NOTIFICATION", "Номер заказа 1. Заказ оплачен онлайн"));
+        Assert.False(till.Shown("NOTIFICATION", "Номер заказа 2. Заказ оплачен онлайн"));
 
         var half = till.Order(2);
         Assert.Equal(1, half.TableList.Single().Number);
@@ -54,6 +56,24 @@ public class ServiceOrderTests
         Assert.True(till.Shown("ERROR", "Не удалось создать заказ в зале от Bindl!"));
         Assert.True(till.Shown("ERROR", "не будет создан, так как не указано имя клиента"));
         Assert.Contains("1 products not found for Bindl order", till.Log);
+    }
+
+    [Fact]
+    public void J12_RequiredModifiersReachEachMinimum()
+    {
+        const string extras = "33333333-0000-0000-0000-000000000002", parmesan = "44444444-0000-0000-0000-000000000013", crust = "44444444-0000-0000-0000-000000000014";
+        using var till = new Till(terminal: t =>
+        {
+            t["productGroups"]!.AsArray().Add(new JsonObject { ["id"] = extras, ["name"] = "Добавки" });
+            t["products"]![0]!["groupModifiers"]!.AsArray().Add(JsonNode.Parse($$"""{ "groupId": "{{extras}}", "minimumAmount": 2, "maximumAmount": 2, "items": [ { "productId": "{{parmesan}}", "defaultAmount": 1, "minimumAmount": 0, "maximumAmount": 2 } ] }"""));
+            t["products"]![1]!["simpleModifiers"] = JsonNode.Parse($$"""[ { "productId": "{{parmesan}}", "defaultAmount": 0, "minimumAmount": 1, "maximumAmount": 3 }, { "productId": "{{crust}}", "defaultAmount": 0, "minimumAmount": 2, "maximumAmount": 2 } ]""");
+        });
+        till.AppOrder("Мария", "79001110002", 3, false, (Till.Pizza, 1, 450), (Till.Salad, 1, 320));
+        till.Do("menu 2");
+
+        var items = till.Order(1).ItemList;
+        Assert.Equal(new[] { ("Соус томатный", 1m), ("Пармезан", 2m) }, items[0].Modifiers.Select(m => (m.Product.Name, m.Amount)));
+        Assert.Equal(new[] { ("Пармезан", 1m), ("Сырный бортик", 2m) }, items[1].Modifiers.Select(m => (m.Product.Name, m.Amount)));
     }
 
     [Fact]
@@ -105,5 +125,38 @@ public class ServiceOrderTests
 
         Assert.Equal("Салат Цезарь", till.Order(1).ItemList.Where(i => !i.Deleted).Cast<ProductItem>().Single().Product.Name);
         Assert.EndsWith("(ЗАКАЗ ОТМЕНЕН)", till.Order(2).GuestList[0].Name);
+    }
+
+    [Fact]
+    public void J13_ServiceChangeKeepsACompoundItem()
+    {
+        using var till = new Till();
+        var id = till.AppOrder("Мария", "79001110002", 3, false, (Till.HalfPizza, 1, 600), (Till.Lemonade, 1, 150));
+        till.Do("menu 2");
+        var items = till.ServiceOrder(id)["items"]!.DeepClone().AsArray();
+        items.Single(i => (string)i!["productId"]! == Till.Lemonade)!["amount"] = 2;
+        till.Admin("admin/updates", new JsonObject { ["idServer"] = id, ["items"] = items });
+        till.Do("menu 2");
+        Assert.Single(till.Order(1).ItemList, i => !i.Deleted && i is CompoundItem);
+    }
+
+    [Fact]
+    public void J13_ChangedOrderKeepsEachLineMatchedToItsPosItem()
+    {
+        using var till = new Till();
+        var id = till.AppOrder("Мария", "79001110002", 3, false, (Till.Pizza, 1, 450), (Till.Lemonade, 2, 150));
+        till.Do("menu 2");
+        var lemonade = till.Order(1).ItemList[1].Id;
+        var items = till.ServiceOrder(id)["items"]!.DeepClone().AsArray();
+        items[0]!["amount"] = 2;
+        items.Add(new JsonObject { ["productId"] = Till.Pizza, ["amount"] = 1, ["price"] = 450 });
+        items.Add(new JsonObject { ["productId"] = Guid.NewGuid().ToString(), ["amount"] = 1, ["price"] = 100 });
+        till.Admin("admin/updates", new JsonObject { ["idServer"] = id, ["items"] = items });
+        till.Do("menu 2");
+
+        var live = till.Order(1).ItemList.Where(i => !i.Deleted).Cast<ProductItem>().ToList();
+        Assert.Equal(new[] { ("Лимонад", 2m), ("Пицца Маргарита", 1m), ("Пицца Маргарита", 2m) }, live.Select(i => (i.Product.Name, i.Amount)));
+        Assert.Equal(lemonade, live[0].Id);
+        Assert.Equal(live.Select(i => i.Id.ToString()).Order(), till.ServiceOrder(id)["items"]!.AsArray().Select(i => (string)i!["id"]!).Order());
     }
 }

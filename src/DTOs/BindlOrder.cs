@@ -149,7 +149,6 @@ namespace PluginInstance.DTOs
         /// <returns>Список позиций заказа Биндл.</returns>
         public static List<Item> GetItems(IOrder order, BindlOrder bindlOrder = null)
         {
-            // Only product items are sent; other kinds of order items are skipped.
             var items = order.Items.OfType<IOrderProductItem>().ToList();
 
             // Example: a deleted order with 3 items, all deleted, and a previous snapshot of 3
@@ -165,6 +164,8 @@ namespace PluginInstance.DTOs
             {
                 bindlItems.Add(new Item(i));
             });
+            // A compound item goes as its primary component's product, as the app orders it.
+            order.Items.OfType<IOrderCompoundItem>().Where(i => !i.Deleted).ToList().ForEach(i => bindlItems.Add(new Item(i.Id, i.PrimaryComponent.Product.Id, i.Amount, i.PrimaryComponent.ResultSum)));
 
             return new List<Item>(bindlItems);
         }

@@ -112,7 +112,7 @@ namespace PluginInstance.Handlers
         /// service from the card and their items. The isRouding flag is passed on only by the
         /// currency-settings retry, which rounds the discount to whole units once.
         /// </summary>
-        public static void AddDiscountBeforeBillOrder(IOrder order, IOperationService os, BindlCardInfo cardInfo, string cardNumber, bool isRouding = false)
+        public static void AddDiscountBeforeBillOrder(IOrder order, IOperationService os, BindlCardInfo cardInfo, string cardNumber, bool isRouding = false, bool isRetry = false)
         {
             try
             {
@@ -240,22 +240,21 @@ namespace PluginInstance.Handlers
                 OrderProcessing = false;
                 AddDiscountBeforeBillOrder(order, os, cardInfo, cardNumber, true);
             }
-            catch (EntityAlreadyInUseException)
+            catch (EntityAlreadyInUseException) when (!isRetry)
             {
                 // The flag is released before the retry, or the recursive call would find the
-                // process busy. The retry runs after 1 s and repeats for as long as this exception
-                // keeps occurring.
+                // process busy. The retry runs once after 1 s; a second failure is handled below.
                 OrderProcessing = false;
                 PluginContext.Log.Error($"{nameof(EntityAlreadyInUseException)}. Error added discount to order {order.Number} ({order.Id}).. Try again...");
                 System.Threading.Thread.Sleep(1000);
-                AddDiscountBeforeBillOrder(order, os, cardInfo, cardNumber);
+                AddDiscountBeforeBillOrder(order, os, cardInfo, cardNumber, isRouding, true);
             }
-            catch (EntityModifiedException)
+            catch (EntityModifiedException) when (!isRetry)
             {
                 OrderProcessing = false;
                 PluginContext.Log.Error($"{nameof(EntityModifiedException)}. Error added discount to order {order.Number} ({order.Id}).. Try again...");
                 System.Threading.Thread.Sleep(1000);
-                AddDiscountBeforeBillOrder(order, os, cardInfo, cardNumber);
+                AddDiscountBeforeBillOrder(order, os, cardInfo, cardNumber, isRouding, true);
             }
             catch (Exception ex)
             {
@@ -760,7 +759,7 @@ namespace PluginInstance.Handlers
         /// Marks a till order as cancelled on the service side by appending a note to the first
         /// guest's name. The order needs at least one guest.
         /// </summary>
-        private static void MarkAsCanceled(IOrder order, IEditSession editSession, BindlOrder bindlOrder)
+        private static void MarkAsCanceled(IOrder order, IEditSession editSession, BindlOrder bindlOrder, bool isRetry = false)
         {
             try
             {
@@ -784,19 +783,20 @@ namespace PluginInstance.Handlers
                 PluginContext.Log.Warn($"Order {order.Number} ({order.Number}) with id server {bindlOrder.IdServer} was canceled on the Bindl!");
                 PluginContext.Operations.AddWarningMessage($"ВНИМАНИЕ! Заказ {order.Number} был отменен на стороне Bindl!", "Bindl Plugin");
             }
-            catch (EntityAlreadyInUseException)
+            catch (EntityAlreadyInUseException) when (!isRetry)
             {
                 PluginContext.Log.Error($"{nameof(EntityAlreadyInUseException)}. Error MarkAsCanceled order. Try again...");
                 System.Threading.Thread.Sleep(1000);
                 // On retry a new edit session is created, because the one passed in may hold stale
-                // changes. Retries repeat every second while the exception keeps occurring.
-                MarkAsCanceled(order, null, bindlOrder);
+                // changes. The retry runs once; a second failure goes to the caller, and the queued
+                // update stays for the next poll.
+                MarkAsCanceled(order, null, bindlOrder, true);
             }
-            catch (EntityModifiedException)
+            catch (EntityModifiedException) when (!isRetry)
             {
                 PluginContext.Log.Error($"{nameof(EntityModifiedException)}. Error MarkAsCanceled order. Try again...");
                 System.Threading.Thread.Sleep(1000);
-                MarkAsCanceled(order, null, bindlOrder);
+                MarkAsCanceled(order, null, bindlOrder, true);
             }
         }
 

@@ -88,6 +88,7 @@ namespace PluginInstance.Helpers
             var bindlOrderAllItems = bindlOrder.Items.Where(i => Guid.TryParse(i?.Id, out _)).ToList();
 
             var needSaveContext = false;
+            var readdedItems = new List<Item>();
 
             // Only lines that were never printed, or are still in Added status, are changed.
             // Printed ones stay as they are.
@@ -105,10 +106,10 @@ namespace PluginInstance.Helpers
                         PluginContext.Operations.GetOrderById(order.Id),
                         item
                     );
-                    needSaveContext = UpdateCompoundItem(order, priceCategory, orderGuestItem, compoundItem, editSession) || needSaveContext;
+                    needSaveContext = UpdateCompoundItem(order, priceCategory, orderGuestItem, compoundItem, editSession, bindlItem) || needSaveContext;
                 }
                 //Обновляем информацию по позиции
-                else if (!(bindlItem.Amount == item.Amount && bindlItem.Price == item.ResultSum))
+                else if (!(bindlItem.Amount == item.Amount && bindlItem.Price == item.Price))
                 {
                     editSession.DeleteOrderItem(
                         PluginContext.Operations.GetOrderById(order.Id),
@@ -131,6 +132,7 @@ namespace PluginInstance.Helpers
                         }
                     }
 
+                    readdedItems.Add(bindlItem);
                     needSaveContext = true;
                 }
             }
@@ -138,13 +140,16 @@ namespace PluginInstance.Helpers
             if (needSaveContext)
             {
                 PluginContext.Operations.SubmitChanges(editSession, PluginInstance.Credentials);
+                // A re-added line takes the id of the new POS item, so the next sync still matches it.
+                var actualItems = PluginContext.Operations.GetOrderById(order.Id).Items.OfType<IOrderProductItem>().Where(i => !i.Deleted).ToList();
+                readdedItems.ForEach(b => b.Id = actualItems.FirstOrDefault(i => i.Product.Id.ToString() == b.ProductId && bindlOrderAllItems.All(x => x.Id != i.Id.ToString()))?.Id.ToString() ?? b.Id);
             }
         }
 
         /// <summary>
         /// Remove items
         /// </summary>
-        internal static void RemoveOldItems(ref BindlOrder bindlOrder)
+        internal static void RemoveOldItems(ref BindlOrder bindlOrder, bool isRetry = false)
         {
             try
             {
@@ -189,20 +194,20 @@ namespace PluginInstance.Helpers
                 //Удалили старые позиции в заказе
                 bindlOrder.Items = bindlOrderAllItems;
             }
-            catch (EntityAlreadyInUseException)
+            catch (EntityAlreadyInUseException) when (!isRetry)
             {
                 PluginContext.Log.Error($"EntityAlreadyInUseException. Error Remove items from order. Try again...");
-                // Waits 1 second and retries while the order is locked or changed elsewhere. There
-                // is no retry limit, so a lock that never clears means endless recursion.
+                // Waits 1 second and retries once while the order is locked or changed elsewhere.
+                // A second failure goes to the caller.
                 System.Threading.Thread.Sleep(1000);
-                RemoveOldItems(ref bindlOrder);
+                RemoveOldItems(ref bindlOrder, true);
                 return;
             }
-            catch (EntityModifiedException)
+            catch (EntityModifiedException) when (!isRetry)
             {
                 PluginContext.Log.Error($"EntityModifiedException. Error Remove items from order. Try again...");
                 System.Threading.Thread.Sleep(1000);
-                RemoveOldItems(ref bindlOrder);
+                RemoveOldItems(ref bindlOrder, true);
                 return;
             }
         }
@@ -211,7 +216,7 @@ namespace PluginInstance.Helpers
         /// Add item to order
         /// </summary>
         /// <param name="bindlOrder"></param>
-        internal static void AddNewItems(ref BindlOrder bindlOrder)
+        internal static void AddNewItems(ref BindlOrder bindlOrder, bool isRetry = false)
         {
             try
             {
@@ -223,12 +228,17 @@ namespace PluginInstance.Helpers
                 var needSaveContext = false;
                 var currentItems = new List<Item>();
                 // Lines with a null Id are treated as new. The product lookup throws if ProductId
-                // is not a Guid, and product is null if it is missing from the active list.
-                foreach (var item in bindlOrder.Items.Where(i => i.Id == null))
+                // is not a Guid. A line whose product is missing from the active list is dropped.
+                foreach (var item in bindlOrder.Items.Where(i => i.Id == null).ToList())
                 {
                     var priceCategory = PluginContext.Operations.GetHostTerminalsGroup().PriceCategory;
 
                     var product = stopListProducts.FirstOrDefault(i => i.Id == Guid.Parse(item.ProductId));
+                    if (product == null)
+                    {
+                        bindlOrder.Items.Remove(item);
+                        continue;
+                    }
                     var size = product.TryGetDisabledSizes()?.FirstOrDefault();
                     var compoundItemTemplate = product?.Template;
                     var guest = order.Guests.First();
@@ -260,10 +270,10 @@ namespace PluginInstance.Helpers
                 var currentOled = new List<Item>();
                 foreach (var item in currentItemsCopy)
                 {
-                    // Lines that have no Id are matched to the first POS item with the same
-                    // product. Two new lines of the same product can therefore get the same id.
-                    var itemProduct = order.Items.OfType<IOrderProductItem>().FirstOrDefault(i => i.Id.ToString() == item.Id || (string.IsNullOrEmpty(item.Id) && i.Product.Id.ToString() == item.ProductId));
-                    var compundItem = order.Items.OfType<IOrderCompoundItem>().FirstOrDefault(i => i.Id.ToString() == item.Id || (string.IsNullOrEmpty(item.Id) && i.PrimaryComponent.Product.Id.ToString() == item.ProductId));
+                    // Lines that have no Id are matched to the first live POS item with the same
+                    // product that no line holds yet.
+                    var itemProduct = order.Items.OfType<IOrderProductItem>().FirstOrDefault(i => i.Id.ToString() == item.Id || (string.IsNullOrEmpty(item.Id) && !i.Deleted && i.Product.Id.ToString() == item.ProductId && currentItemsCopy.All(x => x.Id != i.Id.ToString())));
+                    var compundItem = order.Items.OfType<IOrderCompoundItem>().FirstOrDefault(i => i.Id.ToString() == item.Id || (string.IsNullOrEmpty(item.Id) && !i.Deleted && i.PrimaryComponent.Product.Id.ToString() == item.ProductId && currentItemsCopy.All(x => x.Id != i.Id.ToString())));
                     if (itemProduct == null && compundItem == null)
                     {
                         throw new Exception($"Failed added product to order {order.Number}.");
@@ -279,11 +289,11 @@ namespace PluginInstance.Helpers
                 // from the matched list.
                 bindlOrder.Items = new List<Item>(currentOled);
             }
-            catch (EntityAlreadyInUseException)
+            catch (EntityAlreadyInUseException) when (!isRetry)
             {
                 PluginContext.Log.Error($"EntityAlreadyInUseException. Error add new item to order. Try again...");
                 System.Threading.Thread.Sleep(1000);
-                AddNewItems(ref bindlOrder);
+                AddNewItems(ref bindlOrder, true);
                 return;
             }
         }
@@ -311,13 +321,13 @@ namespace PluginInstance.Helpers
 
                 foreach (var modifier in group.Items)
                 {
-                    // Top up only while the sum of chosen amounts in this item is below the group
-                    // minimum. The sum covers every group already added, not just this one.
-                    // Example: minimum 2, one default of 1 chosen, so 1 more is needed.
-                    if (item.GroupModifiers.Select(x => x.Amount).Sum() < group.MinimumAmount && (group.MinimumAmount - item.GroupModifiers.Select(x => x.Amount).Sum() > 0))
+                    // Top up only while the sum of chosen amounts in this group is below the group
+                    // minimum. The modifier is raised to the minimum less what the group's other
+                    // modifiers hold. Example: minimum 2, one default of 1 chosen, so it becomes 2.
+                    if (item.GroupModifiers.Where(x => x.GroupId == group.ProductGroup.Id).Select(x => x.Amount).Sum() < group.MinimumAmount && (group.MinimumAmount - item.GroupModifiers.Where(x => x.GroupId == group.ProductGroup.Id).Select(x => x.Amount).Sum() > 0))
                     {
-                        var requierdAmount = group.MinimumAmount - item.GroupModifiers.Select(x => x.Amount).Sum();
-                        // The shortfall is capped at this modifier's own maximum, so it may stay
+                        var requierdAmount = group.MinimumAmount - item.GroupModifiers.Where(x => x.GroupId == group.ProductGroup.Id && x.ProductId != modifier.Product.Id).Select(x => x.Amount).Sum();
+                        // The amount is capped at this modifier's own maximum, so it may stay
                         // below the group minimum when every modifier has a small maximum. The
                         // loop then goes on to the next modifier.
                         requierdAmount = requierdAmount > modifier.MaximumAmount ? modifier.MaximumAmount : requierdAmount;
@@ -338,12 +348,11 @@ namespace PluginInstance.Helpers
                 else if (modifier.MinimumAmount > 0)
                     item.SimpleModifiers.Add(new ProductSimpleModifier(modifier.Product.Id, modifier.MinimumAmount));
 
-                // The target is the sum of the minimums of all simple modifiers, not of this one
-                // alone. Example: minimums 1 and 2 with nothing chosen give 3, capped by this
-                // modifier's maximum.
-                if (item.SimpleModifiers.Select(x => x.Amount).Sum() < simpleModifiers.Select(x => x.MinimumAmount).Sum())
+                // The target is this modifier's own minimum. Example: minimum 2 with a default of 1
+                // gives 2, capped by this modifier's maximum.
+                if (item.SimpleModifiers.Where(x => x.ProductId == modifier.Product.Id).Select(x => x.Amount).Sum() < modifier.MinimumAmount)
                 {
-                    var requierdAmount = simpleModifiers.Select(x => x.MinimumAmount).Sum() - item.SimpleModifiers.Select(x => x.Amount).Sum();
+                    var requierdAmount = modifier.MinimumAmount;
                     requierdAmount = requierdAmount > modifier.MaximumAmount ? modifier.MaximumAmount : requierdAmount;
                     if (requierdAmount > 0)
                     {
@@ -597,15 +606,16 @@ namespace PluginInstance.Helpers
             }
         }
 
-        private static bool UpdateCompoundItem(IOrder order, IPriceCategory priceCategory, IOrderGuestItem guest, IOrderCompoundItem compoundItem, IEditSession editSession)
+        private static bool UpdateCompoundItem(IOrder order, IPriceCategory priceCategory, IOrderGuestItem guest, IOrderCompoundItem compoundItem, IEditSession editSession, Item bindlItem)
         {
             bool result = false;
             var product = compoundItem.PrimaryComponent.Product;
 
-            // Rebuilds the compound item with the old size, component price and amount.
+            // Rebuilds the compound item with the old size and the incoming component price and
+            // amount.
             var compoundItemCooking = editSession.AddOrderCompoundItem(product, PluginContext.Operations.GetOrderById(order.Id), guest, compoundItem.Size);
-            var compoundItemPrimaryComponent = editSession.AddPrimaryComponent(product, PluginContext.Operations.GetOrderById(order.Id), compoundItemCooking, compoundItem.PrimaryComponent.ResultSum);
-            editSession.ChangeOrderCookingItemAmount(compoundItem.Amount, compoundItemCooking as IOrderCookingItemStub, order);
+            var compoundItemPrimaryComponent = editSession.AddPrimaryComponent(product, PluginContext.Operations.GetOrderById(order.Id), compoundItemCooking, bindlItem.Price);
+            editSession.ChangeOrderCookingItemAmount(bindlItem.Amount, compoundItemCooking as IOrderCookingItemStub, order);
 
             foreach (var modifier in GetProductSimpleModifiers(product, priceCategory))
             {
