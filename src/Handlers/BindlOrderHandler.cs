@@ -125,7 +125,8 @@ namespace PluginInstance.Handlers
                     // changed the discount.
                     if (DiscountHelper.TryUpdateDiscount(order, os, out currentBindlOrder))
                     {
-                        SendUpdateByOrder(os.GetOrderById(order.Id), new BindlOrder(os.GetOrderById(order.Id), currentBindlOrder));
+                        order = os.GetOrderById(order.Id);
+                        SendUpdateByOrder(order, new BindlOrder(order, currentBindlOrder));
                     }
                     return;
                 }
