@@ -107,7 +107,7 @@ namespace PluginInstance
                 _disposableList.Add(PluginContext.Operations.AddButtonToOrderEditScreen("Bindl", BindlLoyaltyHandler.CheckinButtonPressed));
                 _disposableList.Add(PluginContext.Notifications.BeforeOrderBill.Subscribe(BindlLoyaltyHandler.BeforeOrderBill));
                 _disposableList.Add(PluginContext.Notifications.OrderChanged.Subscribe(new OrderObserver()));
-                _disposableList.Add(PluginContext.Notifications.ServiceChequePrinted.Subscribe(BindlOrderHandler.CheckStatufAfterServicePrint));
+                _disposableList.Add(PluginContext.Notifications.ServiceChequePrinted.Subscribe(BindlOrderHandler.CheckStatusAfterServicePrint));
                 _disposableList.Add(PluginContext.Notifications.CafeSessionOpening.Subscribe(SendStopListAndProducts));
                 _disposableList.Add(PluginContext.Notifications.NavigatingToPaymentScreen.Subscribe(BindlOrderHandler.CheckBillOrder));
                 _disposableList.Add(PluginContext.Operations.AddButtonToPluginsMenu("Bindl Plugin: Получить обновления по заказам", BindlTimer.ManualCheckUpdates));

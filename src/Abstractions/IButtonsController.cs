@@ -15,6 +15,6 @@ namespace PluginInstance.Abstractions
         /// <summary>
         /// Receives the view manager and receipt printer as a single tuple.
         /// </summary>
-        void ShowPlguinSettings((IViewManager ViewManager, IReceiptPrinter ReceiptPrinter) tuple);
+        void ShowPluginSettings((IViewManager ViewManager, IReceiptPrinter ReceiptPrinter) tuple);
     }
 }

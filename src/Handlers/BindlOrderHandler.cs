@@ -109,10 +109,10 @@ namespace PluginInstance.Handlers
         /// <summary>
         /// Applies the card discount before the bill is printed. Orders whose external data marks
         /// them as Bindl orders are handed to DiscountHelper. Other orders are priced by the
-        /// service from the card and their items. The isRouding flag is passed on only by the
+        /// service from the card and their items. The isRounding flag is passed on only by the
         /// currency-settings retry, which rounds the discount to whole units once.
         /// </summary>
-        public static void AddDiscountBeforeBillOrder(IOrder order, IOperationService os, BindlCardInfo cardInfo, string cardNumber, bool isRouding = false, bool isRetry = false)
+        public static void AddDiscountBeforeBillOrder(IOrder order, IOperationService os, BindlCardInfo cardInfo, string cardNumber, bool isRounding = false, bool isRetry = false)
         {
             try
             {
@@ -204,7 +204,7 @@ namespace PluginInstance.Handlers
                     OrderObserver.LastChanges.Remove(order.Id);
                     OrderObserver.LastChanges.Add(order.Id, DateTime.Now);
 
-                    session.AddFlexibleSumDiscount(isRouding ? decimal.Round(Math.Abs(getPayment.DiscountSum)) : Math.Abs(getPayment.DiscountSum), discount, order);
+                    session.AddFlexibleSumDiscount(isRounding ? decimal.Round(Math.Abs(getPayment.DiscountSum)) : Math.Abs(getPayment.DiscountSum), discount, order);
 
                     os.SubmitChanges(session, PluginInstance.Credentials);
 
@@ -233,7 +233,7 @@ namespace PluginInstance.Handlers
 
                 OrderProcessing = false;
             }
-            catch (ArgumentOutOfRangeException ex) when (!isRouding && ex.Message.Contains("doesn't fit for the currency settings"))
+            catch (ArgumentOutOfRangeException ex) when (!isRounding && ex.Message.Contains("doesn't fit for the currency settings"))
             {
                 if (PluginSettingsHelper.FullLog)
                     PluginContext.Log.Error("Error added discount.", ex);
@@ -248,14 +248,14 @@ namespace PluginInstance.Handlers
                 OrderProcessing = false;
                 PluginContext.Log.Error($"{nameof(EntityAlreadyInUseException)}. Error added discount to order {order.Number} ({order.Id}).. Try again...");
                 System.Threading.Thread.Sleep(1000);
-                AddDiscountBeforeBillOrder(order, os, cardInfo, cardNumber, isRouding, true);
+                AddDiscountBeforeBillOrder(order, os, cardInfo, cardNumber, isRounding, true);
             }
             catch (EntityModifiedException) when (!isRetry)
             {
                 OrderProcessing = false;
                 PluginContext.Log.Error($"{nameof(EntityModifiedException)}. Error added discount to order {order.Number} ({order.Id}).. Try again...");
                 System.Threading.Thread.Sleep(1000);
-                AddDiscountBeforeBillOrder(order, os, cardInfo, cardNumber, isRouding, true);
+                AddDiscountBeforeBillOrder(order, os, cardInfo, cardNumber, isRounding, true);
             }
             catch (Exception ex)
             {
@@ -270,7 +270,7 @@ namespace PluginInstance.Handlers
         /// <summary>
         /// Изменить сумму скидки при изменении состава заказа
         /// </summary>
-        private static void UpdateDiscount(IOrder order, IOperationService os, bool isRouding = false)
+        private static void UpdateDiscount(IOrder order, IOperationService os, bool isRounding = false)
         {
             try
             {
@@ -323,9 +323,9 @@ namespace PluginInstance.Handlers
                 order = os.GetOrderById(order.Id);
 
                 // The stored percent is used, not the rebuilt one. For example, 15 % of 1234.56 is
-                // 185.184, which becomes 185.18, or 185 when isRouding is set. decimal.Round
+                // 185.184, which becomes 185.18, or 185 when isRounding is set. decimal.Round
                 // rounds midpoints to the even digit.
-                discSum = isRouding
+                discSum = isRounding
                     ? decimal.Round((decimal)orderDTO.DiscountPercent / 100 * order.FullSum)
                     : decimal.Round((decimal)orderDTO.DiscountPercent / 100 * order.FullSum, 2);
 
@@ -476,9 +476,9 @@ namespace PluginInstance.Handlers
 
                 if (PluginSettingsHelper.FullLog)
                 {
-                    string currentBondl = currentBindlOrder == null ? "Order not found" : JsonConvert.SerializeObject(currentBindlOrder);
+                    string currentBindl = currentBindlOrder == null ? "Order not found" : JsonConvert.SerializeObject(currentBindlOrder);
                     string newBindl = JsonConvert.SerializeObject(bindlOrder);
-                    PluginContext.Log.Info($"\nCurrent bindlOrder:{currentBondl}" +
+                    PluginContext.Log.Info($"\nCurrent bindlOrder:{currentBindl}" +
                         $"\nBindlOrder:{newBindl}" +
                         $"\nResult:{currentBindlOrder != null && currentBindlOrder.Equals(bindlOrder)}");
                 }
@@ -532,8 +532,8 @@ namespace PluginInstance.Handlers
                         return false;
 
                     if (o.Status == OrderStatus.Bill || o.Status == OrderStatus.New)
-                        return BindlOrdersFromApi.FirstOrDefault(bindlO => Guid.TryParse(bindlO?.Id, out Guid bingOrderId)
-                         && bingOrderId == o.Id) == null;
+                        return BindlOrdersFromApi.FirstOrDefault(bindlO => Guid.TryParse(bindlO?.Id, out Guid bindlOrderId)
+                         && bindlOrderId == o.Id) == null;
 
                     return false;
                 }).ToList());
@@ -820,7 +820,7 @@ namespace PluginInstance.Handlers
         /// After a service print, only orders still Created on the service and holding items are
         /// sent.
         /// </summary>
-        public static void CheckStatufAfterServicePrint((IOrder order, IOperationService os, IViewManager viewManager) tuple)
+        public static void CheckStatusAfterServicePrint((IOrder order, IOperationService os, IViewManager viewManager) tuple)
         {
 
             var currentBindlOrder = BindlOrdersFromApi?.FirstOrDefault(i => Guid.TryParse(i?.Id, out Guid iId) && iId == tuple.order.Id && i.Status == BindlOrderStatus.Created.DisplayName());

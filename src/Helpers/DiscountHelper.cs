@@ -13,7 +13,7 @@ namespace PluginInstance.Helpers
 {
     internal static class DiscountHelper
     {
-        internal static bool TryAddDiscount(ref BindlOrder bindlOrder, IOrder order, IEditSession editSession, bool isRouding = false)
+        internal static bool TryAddDiscount(ref BindlOrder bindlOrder, IOrder order, IEditSession editSession, bool isRounding = false)
         {
             try
             {
@@ -31,7 +31,7 @@ namespace PluginInstance.Helpers
                     editSession = PluginContext.Operations.CreateEditSession();
 
                 // общая сумма для списания
-                decimal resultSum = isRouding
+                decimal resultSum = isRounding
                     ? decimal.Round(bindlOrder.DiscountSum, 0)
                     : decimal.Round(bindlOrder.DiscountSum, 2);
 
@@ -73,11 +73,11 @@ namespace PluginInstance.Helpers
                 // The currency settings rejected the sum. The call is retried once with a fresh
                 // order, its own session, and the sum rounded to whole units, for example 123.45
                 // becomes 123. A rejected whole-unit sum returns false.
-                return !isRouding && TryAddDiscount(ref bindlOrder, PluginContext.Operations.GetOrderById(order.Id), null, true);
+                return !isRounding && TryAddDiscount(ref bindlOrder, PluginContext.Operations.GetOrderById(order.Id), null, true);
             }
         }
 
-        internal static bool TryUpdateDiscount(IOrder order, IOperationService os, out BindlOrder bindlOrder, bool isRouding = false)
+        internal static bool TryUpdateDiscount(IOrder order, IOperationService os, out BindlOrder bindlOrder, bool isRounding = false)
         {
             try
             {
@@ -143,7 +143,7 @@ namespace PluginInstance.Helpers
                 order = os.GetOrderById(order.Id);
 
                 // получаем круглую сумму для скидки
-                roundPersent = isRouding
+                roundPersent = isRounding
                     ? decimal.Round(externalData.DiscountPercent / 100 * order.FullSum)
                     : decimal.Round(externalData.DiscountPercent / 100 * order.FullSum, 2);
 
@@ -170,7 +170,7 @@ namespace PluginInstance.Helpers
                 // The rounded sum was rejected, so the whole recalculation is retried once with
                 // whole-unit rounding. A rejected whole-unit sum returns false.
                 bindlOrder = null;
-                return !isRouding && TryUpdateDiscount(order, os, out bindlOrder, true);
+                return !isRounding && TryUpdateDiscount(order, os, out bindlOrder, true);
             }
         }
     }

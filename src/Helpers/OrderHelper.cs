@@ -26,10 +26,10 @@ namespace PluginInstance.Helpers
 	{
 		/// <summary>
 		/// Returns null when the order is rejected or creation fails; errors are shown to the
-		/// operator, not thrown. When isRouding is true, sums are rounded to whole units for
+		/// operator, not thrown. When isRounding is true, sums are rounded to whole units for
 		/// currencies that reject fractional amounts.
 		/// </summary>
-		public static IOrder CreateCommonOrder(IEditSession editSession, ref List<IProduct> products, ref BindlOrder bindlOrder, bool isRouding = false)
+		public static IOrder CreateCommonOrder(IEditSession editSession, ref List<IProduct> products, ref BindlOrder bindlOrder, bool isRounding = false)
 		{
 			IOrder order = null;
 			try
@@ -128,7 +128,7 @@ namespace PluginInstance.Helpers
 					{
 						// Products must be added before the first submit, because discount and
 						// payment are applied to the submitted order.
-						if (!ProductHelper.AddProductsToOrder(ref bindlOrder, ref products, editSession, newOrderStub, newOrderGuestItemStub, isRouding))
+						if (!ProductHelper.AddProductsToOrder(ref bindlOrder, ref products, editSession, newOrderStub, newOrderGuestItemStub, isRounding))
 						{
 							throw new Exception("Error added products to new common order from Bindl.");
 						}
@@ -139,8 +139,8 @@ namespace PluginInstance.Helpers
 						OrderObserver.LastChanges.Add(order.Id, DateTime.Now);
 						// Each helper gets a fresh copy of the order, since the object returned by
 						// submit does not reflect later edits.
-						bool discount = DiscountHelper.TryAddDiscount(ref bindlOrder, PluginContext.Operations.GetOrderById(order.Id), null, isRouding);
-						bool payment = PaymentHelper.TryAddPayment(ref bindlOrder, PluginContext.Operations.GetOrderById(order.Id), null, isRouding);
+						bool discount = DiscountHelper.TryAddDiscount(ref bindlOrder, PluginContext.Operations.GetOrderById(order.Id), null, isRounding);
+						bool payment = PaymentHelper.TryAddPayment(ref bindlOrder, PluginContext.Operations.GetOrderById(order.Id), null, isRounding);
 						PluginContext.Operations.AddClientToOrder(order, clientForBindlOrder, PluginInstance.Credentials);
 						// The online-payment notice depends on whether a payment was added.
 						if (payment)
@@ -156,7 +156,7 @@ namespace PluginInstance.Helpers
 					}
 				}
 			}
-			catch (ArgumentOutOfRangeException ex) when (!isRouding && ex.Message.Contains("doesn't fit for the currency settings"))
+			catch (ArgumentOutOfRangeException ex) when (!isRounding && ex.Message.Contains("doesn't fit for the currency settings"))
 			{
 				if (PluginSettingsHelper.FullLog)
 				{
@@ -176,7 +176,7 @@ namespace PluginInstance.Helpers
 		/// Unlike dine-in, delivery requires a Bindl card for the phone number. The client is set
 		/// when the order is created, not added afterwards.
 		/// </summary>
-		public static IOrder CreateDeliveryOrder(IEditSession editSession, ref List<IProduct> products, ref BindlOrder bindlOrder, bool isRouding = false)
+		public static IOrder CreateDeliveryOrder(IEditSession editSession, ref List<IProduct> products, ref BindlOrder bindlOrder, bool isRounding = false)
 		{
 			IOrder order = null;
 			try
@@ -233,7 +233,7 @@ namespace PluginInstance.Helpers
 							};
 							INewDeliveryOrderStub newDeliveryOrderStub = editSession.CreateDeliveryOrder(null, now, bindlOrder.Customer.Phone, address, deliveryDateTime, orderType, clientForBindlOrder, currentUser, null, false);
 							INewOrderGuestItemStub newOrderGuestItemStub = editSession.AddOrderGuest(bindlOrder.Customer?.Name ?? "Гость Bindl", newDeliveryOrderStub);
-							if (!ProductHelper.AddProductsToOrder(ref bindlOrder, ref products, editSession, newDeliveryOrderStub, newOrderGuestItemStub, isRouding))
+							if (!ProductHelper.AddProductsToOrder(ref bindlOrder, ref products, editSession, newDeliveryOrderStub, newOrderGuestItemStub, isRounding))
 							{
 								throw new Exception("Error added products to new delivery order from Bindl.");
 							}
@@ -244,14 +244,14 @@ namespace PluginInstance.Helpers
 							OrderObserver.LastChanges.Add(order.Id, DateTime.Now);
 							// Unlike dine-in, the results are ignored, so the notice never
 							// mentions online payment.
-							DiscountHelper.TryAddDiscount(ref bindlOrder, PluginContext.Operations.GetOrderById(order.Id), null, isRouding);
-							PaymentHelper.TryAddPayment(ref bindlOrder, PluginContext.Operations.GetOrderById(order.Id), null, isRouding);
+							DiscountHelper.TryAddDiscount(ref bindlOrder, PluginContext.Operations.GetOrderById(order.Id), null, isRounding);
+							PaymentHelper.TryAddPayment(ref bindlOrder, PluginContext.Operations.GetOrderById(order.Id), null, isRounding);
 							PluginContext.Operations.AddNotificationMessage(string.Format("Создан новый заказ доставки от Bindl. Номер заказа {0}", order.Number), "Bindl Plugin");
 						}
 					}
 				}
 			}
-			catch (ArgumentOutOfRangeException ex) when (!isRouding && ex.Message.Contains("doesn't fit for the currency settings"))
+			catch (ArgumentOutOfRangeException ex) when (!isRounding && ex.Message.Contains("doesn't fit for the currency settings"))
 			{
 				if (PluginSettingsHelper.FullLog)
 				{

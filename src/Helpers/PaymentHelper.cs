@@ -22,7 +22,7 @@ namespace PluginInstance.Helpers
         /// When editSession is null, a session is created and submitted here. Otherwise the caller
         /// owns the session and must submit it. Returns true only when a payment stub was added.
         /// </summary>
-        internal static bool TryAddPayment(ref BindlOrder bindlOrder, IOrder order, IEditSession editSession, bool isRouding = false)
+        internal static bool TryAddPayment(ref BindlOrder bindlOrder, IOrder order, IEditSession editSession, bool isRounding = false)
         {
             bool result;
             try
@@ -70,7 +70,7 @@ namespace PluginInstance.Helpers
                             PluginContext.Log.Warn(string.Format("Payment for order {0} ({1}) - {2}", order.Number, order.Id, bindlOrder.ResultSum));
                             // Rounding mode: 123.456 becomes 123.46, or 123 when rounding to whole
                             // units. The bonus sum below is rounded only in the whole-unit mode.
-                            decimal sum = isRouding ? decimal.Round(bindlOrder.ResultSum) : decimal.Round(bindlOrder.ResultSum, 2);
+                            decimal sum = isRounding ? decimal.Round(bindlOrder.ResultSum) : decimal.Round(bindlOrder.ResultSum, 2);
                             newPaymentItemStub = editSession.AddExternalPaymentItem(Guid.Parse(bindlPayment2.Id), sum, true, null, null, PluginInstance.BindlPayment, order, null);
                             if (newPaymentItemStub == null)
                             {
@@ -94,7 +94,7 @@ namespace PluginInstance.Helpers
                             PluginContext.Log.Warn(string.Format("Bonus to spent for order {0} ({1}) - {2}", order.Number, order.Id, bindlOrder.BonusSum));
                             // The second stub overwrites the first, so the result reflects the
                             // last payment that was added.
-                            newPaymentItemStub = (editSession.AddExternalPaymentItem(Guid.Parse(bindlPayment3.Id), isRouding ? decimal.Round(bindlOrder.BonusSum) : bindlOrder.BonusSum, true, null, null, PluginInstance.BindlExternalBonusPayment, order, null) ?? throw new Exception("Error add bonus to order."));
+                            newPaymentItemStub = (editSession.AddExternalPaymentItem(Guid.Parse(bindlPayment3.Id), isRounding ? decimal.Round(bindlOrder.BonusSum) : bindlOrder.BonusSum, true, null, null, PluginInstance.BindlExternalBonusPayment, order, null) ?? throw new Exception("Error add bonus to order."));
                             list.Add(bindlPayment3);
                             flag2 = true;
                         }
@@ -120,7 +120,7 @@ namespace PluginInstance.Helpers
                 {
                     PluginContext.Log.Error("Error when try add payment. Change sum for add and trying again.", ex2);
                 }
-                result = !isRouding && PaymentHelper.TryAddPayment(ref bindlOrder, PluginContext.Operations.GetOrderById(order.Id), null, true);
+                result = !isRounding && PaymentHelper.TryAddPayment(ref bindlOrder, PluginContext.Operations.GetOrderById(order.Id), null, true);
             }
             return result;
         }

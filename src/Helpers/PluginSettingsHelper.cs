@@ -89,7 +89,7 @@ namespace PluginInstance.Helpers
                 {
                     // The terminal shows an error message and the PIN from ConfigService is used
                     // instead.
-                    PluginContext.Operations.AddErrorMessage(Resources.IncorrectPimImConfigSetDefault, PluginConfigHelper.InstanceName);
+                    PluginContext.Operations.AddErrorMessage(Resources.IncorrectPinInConfigSetDefault, PluginConfigHelper.InstanceName);
                     return configService.IikoUserPin.Value;
                 }
                 return pin.Value;
@@ -109,7 +109,7 @@ namespace PluginInstance.Helpers
                 // held by ConfigService.
                 if (value == null || string.IsNullOrEmpty(value.Value))
                 {
-                    PluginContext.Operations.AddErrorMessage(Resources.IncorrectСonfigFile, PluginConfigHelper.InstanceName);
+                    PluginContext.Operations.AddErrorMessage(Resources.IncorrectConfigFile, PluginConfigHelper.InstanceName);
                     return configService.ApiToken.Value;
                 }
                 return value.Value;
@@ -130,7 +130,7 @@ namespace PluginInstance.Helpers
                 // caught later in CheckModifiedParams.
                 if (!int.TryParse(value.Value.ToString(), out _))
                 {
-                    PluginContext.Operations.AddErrorMessage(Resources.IncorrectСonfigFile, PluginConfigHelper.InstanceName);
+                    PluginContext.Operations.AddErrorMessage(Resources.IncorrectConfigFile, PluginConfigHelper.InstanceName);
                     return configService.RequestsTimeoutFromSec.Value;
                 }
                 return value.Value;
@@ -163,7 +163,7 @@ namespace PluginInstance.Helpers
                 var value = configService.ConfigManager.GetParameter<int>(PluginConfigHelper.SendNomenclatureTimeoutFromMinName);
                 if (!int.TryParse(value.Value.ToString(), out _))
                 {
-                    PluginContext.Operations.AddErrorMessage(Resources.IncorrectСonfigFile, PluginConfigHelper.InstanceName);
+                    PluginContext.Operations.AddErrorMessage(Resources.IncorrectConfigFile, PluginConfigHelper.InstanceName);
                     return configService.SendNomenclatureTimeoutFromMin.Value;
                 }
                 return value.Value;
@@ -181,7 +181,7 @@ namespace PluginInstance.Helpers
                 var value = configService.ConfigManager.GetParameter<string>(PluginConfigHelper.EndpointName);
                 if (value == null || string.IsNullOrEmpty(value.Value))
                 {
-                    PluginContext.Operations.AddErrorMessage(Resources.IncorrectСonfigFile, PluginConfigHelper.InstanceName);
+                    PluginContext.Operations.AddErrorMessage(Resources.IncorrectConfigFile, PluginConfigHelper.InstanceName);
                     return configService.Endpoint.Value;
                 }
                 return value.Value;
@@ -199,7 +199,7 @@ namespace PluginInstance.Helpers
                 var value = configService.ConfigManager.GetParameter<int>(PluginConfigHelper.UpdateOrdersTimeoutFromSecName);
                 if (!int.TryParse(value.Value.ToString(), out _))
                 {
-                    PluginContext.Operations.AddErrorMessage(Resources.IncorrectСonfigFile, PluginConfigHelper.InstanceName);
+                    PluginContext.Operations.AddErrorMessage(Resources.IncorrectConfigFile, PluginConfigHelper.InstanceName);
                     return configService.UpdateOrdersTimeoutFromSec.Value;
                 }
                 return value.Value;
@@ -219,7 +219,7 @@ namespace PluginInstance.Helpers
 
                 if (!Guid.TryParse(value.Value.ToString(), out var id) || id == Guid.Empty)
                 {
-                    PluginContext.Operations.AddErrorMessage(Resources.IncorrectСonfigFile, PluginConfigHelper.InstanceName);
+                    PluginContext.Operations.AddErrorMessage(Resources.IncorrectConfigFile, PluginConfigHelper.InstanceName);
                     return configService.BonusPaymentId.Value;
                 }
                 return value.Value;
@@ -235,7 +235,7 @@ namespace PluginInstance.Helpers
 
                 if (!Guid.TryParse(value.Value.ToString(), out var id) || id == Guid.Empty)
                 {
-                    PluginContext.Operations.AddErrorMessage(Resources.IncorrectСonfigFile, PluginConfigHelper.InstanceName);
+                    PluginContext.Operations.AddErrorMessage(Resources.IncorrectConfigFile, PluginConfigHelper.InstanceName);
                     return configService.ExternalBonusPaymentId.Value;
                 }
                 return value.Value;
@@ -251,7 +251,7 @@ namespace PluginInstance.Helpers
 
                 if (!Guid.TryParse(value.Value.ToString(), out var id) || id == Guid.Empty)
                 {
-                    PluginContext.Operations.AddErrorMessage(Resources.IncorrectСonfigFile, PluginConfigHelper.InstanceName);
+                    PluginContext.Operations.AddErrorMessage(Resources.IncorrectConfigFile, PluginConfigHelper.InstanceName);
                     return configService.ExternalPaymentId.Value;
                 }
                 return value.Value;
@@ -269,7 +269,7 @@ namespace PluginInstance.Helpers
                 // parsed id exists.
                 if (!Guid.TryParse(value.Value.ToString(), out var id) || PluginContext.Operations.TryGetDiscountTypeById(id) is null)
                 {
-                    PluginContext.Operations.AddErrorMessage(Resources.IncorrectСonfigFile, PluginConfigHelper.InstanceName);
+                    PluginContext.Operations.AddErrorMessage(Resources.IncorrectConfigFile, PluginConfigHelper.InstanceName);
                     return configService.FlexibleDiscountId.Value;
                 }
                 return value.Value;
@@ -304,7 +304,7 @@ namespace PluginInstance.Helpers
                         PluginInstance.BindlLoyaltyPayment == null ||
                         PluginContext.Operations.TryGetDiscountTypeById(PluginSettingsHelper.FlexibleDiscountId) == null)
                     {
-                        PluginContext.Operations.AddErrorMessage(Resources.IncorrectСonfigFile, PluginConfigHelper.InstanceName);
+                        PluginContext.Operations.AddErrorMessage(Resources.IncorrectConfigFile, PluginConfigHelper.InstanceName);
                         PluginContext.Log.Error("The configuration file is filled incorrectly");
                     }
                 }

@@ -20,7 +20,7 @@ namespace PluginInstance.Helpers
         /// any message. Returns false and shows an error to staff on any failure, leaving whatever
         /// was already added in the edit session.
         /// </summary>
-        public static bool AddProductsToOrder(ref BindlOrder bindlOrder, ref List<IProduct> products, IEditSession editSession, INewOrderStub newOrderStub, INewOrderGuestItemStub orderGuestItemStub, bool isRouding = false)
+        public static bool AddProductsToOrder(ref BindlOrder bindlOrder, ref List<IProduct> products, IEditSession editSession, INewOrderStub newOrderStub, INewOrderGuestItemStub orderGuestItemStub, bool isRounding = false)
         {
             try
             {
@@ -45,7 +45,7 @@ namespace PluginInstance.Helpers
 
                     // With rounding the price goes to whole units, otherwise to 2 decimals.
                     // Example: 12.345 becomes 12 or 12.35.
-                    decimal? priceItem = isRouding ? Math.Round(item?.Price ?? 0) : Math.Round(item?.Price ?? 0, 2);
+                    decimal? priceItem = isRounding ? Math.Round(item?.Price ?? 0) : Math.Round(item?.Price ?? 0, 2);
                     // A price of zero or less becomes null, so the POS uses its own price for the
                     // dish.
                     priceItem = priceItem > 0 ? priceItem : null;
@@ -60,7 +60,7 @@ namespace PluginInstance.Helpers
                     }
                     else
                     {
-                        AddedCompoundItem(product, compoundItemTemplate, orderGuestItemStub, newOrderStub, priceCategory, editSession, item, isRouding);
+                        AddedCompoundItem(product, compoundItemTemplate, orderGuestItemStub, newOrderStub, priceCategory, editSession, item, isRounding);
                     }
                 }
 
@@ -163,8 +163,8 @@ namespace PluginInstance.Helpers
                 {
                     // Lines with no match in the incoming order are removed. Incoming lines whose
                     // Id is not a Guid were filtered out above and never match.
-                    var recieveItem = bindlOrderAllItems.FirstOrDefault(i => Guid.Parse(i.Id) == item.Id);
-                    if (recieveItem != null)
+                    var receivedItem = bindlOrderAllItems.FirstOrDefault(i => Guid.Parse(i.Id) == item.Id);
+                    if (receivedItem != null)
                         continue;
 
                     // Lines no longer in Added status go through printed-item deletion using the
@@ -273,13 +273,13 @@ namespace PluginInstance.Helpers
                     // Lines that have no Id are matched to the first live POS item with the same
                     // product that no line holds yet.
                     var itemProduct = order.Items.OfType<IOrderProductItem>().FirstOrDefault(i => i.Id.ToString() == item.Id || (string.IsNullOrEmpty(item.Id) && !i.Deleted && i.Product.Id.ToString() == item.ProductId && currentItemsCopy.All(x => x.Id != i.Id.ToString())));
-                    var compundItem = order.Items.OfType<IOrderCompoundItem>().FirstOrDefault(i => i.Id.ToString() == item.Id || (string.IsNullOrEmpty(item.Id) && !i.Deleted && i.PrimaryComponent.Product.Id.ToString() == item.ProductId && currentItemsCopy.All(x => x.Id != i.Id.ToString())));
-                    if (itemProduct == null && compundItem == null)
+                    var compoundItem = order.Items.OfType<IOrderCompoundItem>().FirstOrDefault(i => i.Id.ToString() == item.Id || (string.IsNullOrEmpty(item.Id) && !i.Deleted && i.PrimaryComponent.Product.Id.ToString() == item.ProductId && currentItemsCopy.All(x => x.Id != i.Id.ToString())));
+                    if (itemProduct == null && compoundItem == null)
                     {
                         throw new Exception($"Failed added product to order {order.Number}.");
                     }
 
-                    item.Id = itemProduct?.Id.ToString() ?? compundItem.Id.ToString();
+                    item.Id = itemProduct?.Id.ToString() ?? compoundItem.Id.ToString();
                     currentOled.Add(item);
                 }
 
@@ -326,16 +326,16 @@ namespace PluginInstance.Helpers
                     // modifiers hold. Example: minimum 2, one default of 1 chosen, so it becomes 2.
                     if (item.GroupModifiers.Where(x => x.GroupId == group.ProductGroup.Id).Select(x => x.Amount).Sum() < group.MinimumAmount && (group.MinimumAmount - item.GroupModifiers.Where(x => x.GroupId == group.ProductGroup.Id).Select(x => x.Amount).Sum() > 0))
                     {
-                        var requierdAmount = group.MinimumAmount - item.GroupModifiers.Where(x => x.GroupId == group.ProductGroup.Id && x.ProductId != modifier.Product.Id).Select(x => x.Amount).Sum();
+                        var requiredAmount = group.MinimumAmount - item.GroupModifiers.Where(x => x.GroupId == group.ProductGroup.Id && x.ProductId != modifier.Product.Id).Select(x => x.Amount).Sum();
                         // The amount is capped at this modifier's own maximum, so it may stay
                         // below the group minimum when every modifier has a small maximum. The
                         // loop then goes on to the next modifier.
-                        requierdAmount = requierdAmount > modifier.MaximumAmount ? modifier.MaximumAmount : requierdAmount;
-                        if (requierdAmount > 0)
+                        requiredAmount = requiredAmount > modifier.MaximumAmount ? modifier.MaximumAmount : requiredAmount;
+                        if (requiredAmount > 0)
                         {
                             //Удаляем повтор модификаторов при последовательных запросах на добавление
                             item.GroupModifiers.RemoveAll(x => x.ProductId == modifier.Product.Id);
-                            item.GroupModifiers.Add(new DTOs.ProductGroupModifier(modifier.Product.Id, group.ProductGroup.Id, requierdAmount));
+                            item.GroupModifiers.Add(new DTOs.ProductGroupModifier(modifier.Product.Id, group.ProductGroup.Id, requiredAmount));
                         }
                     }
                 }
@@ -352,13 +352,13 @@ namespace PluginInstance.Helpers
                 // gives 2, capped by this modifier's maximum.
                 if (item.SimpleModifiers.Where(x => x.ProductId == modifier.Product.Id).Select(x => x.Amount).Sum() < modifier.MinimumAmount)
                 {
-                    var requierdAmount = modifier.MinimumAmount;
-                    requierdAmount = requierdAmount > modifier.MaximumAmount ? modifier.MaximumAmount : requierdAmount;
-                    if (requierdAmount > 0)
+                    var requiredAmount = modifier.MinimumAmount;
+                    requiredAmount = requiredAmount > modifier.MaximumAmount ? modifier.MaximumAmount : requiredAmount;
+                    if (requiredAmount > 0)
                     {
                         //Удаляем повтор модификаторов при последовательных запросах на добавление
                         item.SimpleModifiers.RemoveAll(x => x.ProductId == modifier.Product.Id);
-                        item.SimpleModifiers.Add(new ProductSimpleModifier(modifier.Product.Id, requierdAmount));
+                        item.SimpleModifiers.Add(new ProductSimpleModifier(modifier.Product.Id, requiredAmount));
                     }
                 }
             }
@@ -571,7 +571,7 @@ namespace PluginInstance.Helpers
         private static void AddedCompoundItem(IProduct product, ICompoundItemTemplate compoundItemTemplate,
             IOrderGuestItemStub guest, IOrderStub order, IPriceCategory priceCategory,
             IEditSession editSession,
-            Item item, bool isRouding = false)
+            Item item, bool isRounding = false)
         {
             var commonGroupModifiers = compoundItemTemplate?.GetCommonGroupModifiers(priceCategory)?.Where(i => i.MaximumAmount > 0).ToList() ?? new List<IGroupModifier>();
             var commonSimpleModifiers = compoundItemTemplate?.GetCommonSimpleModifiers(priceCategory)?.Where(i => i.MaximumAmount > 0 && i.MinimumAmount >= 1).ToList() ?? new List<ISimpleModifier>();
@@ -580,7 +580,7 @@ namespace PluginInstance.Helpers
             var size = product.Template != null ? product.Template.Scale.DefaultSize : product?.Scale.DefaultSize;
             var compoundItemCooking = editSession.AddOrderCompoundItem(product, order, guest, size);
             {
-                var priceItem = isRouding ? Math.Round(item?.Price ?? 0) : Math.Round(item?.Price ?? 0, 2);
+                var priceItem = isRounding ? Math.Round(item?.Price ?? 0) : Math.Round(item?.Price ?? 0, 2);
 
                 var compoundItemPrimaryComponent = editSession.AddPrimaryComponent(product, order, compoundItemCooking, priceItem);
 

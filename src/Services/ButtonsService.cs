@@ -33,14 +33,14 @@ namespace PluginInstance.Services
 
             // The returned handle removes the menu entry when disposed, so it is kept in the set
             // that Dispose releases.
-            subs.Add(PluginContext.Operations.AddButtonToPluginsMenu(PluginConfigHelper.InstanceName + ": " + Resources.Settings, ShowPlguinSettings));
+            subs.Add(PluginContext.Operations.AddButtonToPluginsMenu(PluginConfigHelper.InstanceName + ": " + Resources.Settings, ShowPluginSettings));
 
             #endregion Шестеренка настроек
             
             _subs = subs;
         }
 
-        public void ShowPlguinSettings((IViewManager ViewManager, IReceiptPrinter ReceiptPrinter) tuple)
+        public void ShowPluginSettings((IViewManager ViewManager, IReceiptPrinter ReceiptPrinter) tuple)
         {
             try
             {

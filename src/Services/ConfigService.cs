@@ -99,20 +99,20 @@ namespace PluginInstance.Services
             {
                 // Server keys are matched ignoring case, so "apitoken" and "ApiToken" find the
                 // same parameter. Unknown keys are skipped.
-                var parametrKey = ParameterNames.FirstOrDefault(p =>
+                var parameterKey = ParameterNames.FirstOrDefault(p =>
                     string.Equals(p, modifiedParameter.Key, StringComparison.InvariantCultureIgnoreCase));
-                if (!string.IsNullOrEmpty(parametrKey))
+                if (!string.IsNullOrEmpty(parameterKey))
                 {
                     // The generic argument comes from the runtime type of the value, so it must
                     // equal the parameter's declared type, or GetParameter looks up a different
                     // typed parameter. A null value throws here.
                     var valueType = modifiedParameter.Value.GetType();
-                    var parametr = typeof(ConfigManager).GetMethod("GetParameter")
+                    var parameter = typeof(ConfigManager).GetMethod("GetParameter")
                         .MakeGenericMethod(valueType)
-                        .Invoke(ConfigManager, new object[] { parametrKey });
+                        .Invoke(ConfigManager, new object[] { parameterKey });
                     // Value is set through reflection because the parameter type is only known at
                     // runtime.
-                    parametr.GetType().GetProperty("Value").SetValue(parametr, modifiedParameter.Value);
+                    parameter.GetType().GetProperty("Value").SetValue(parameter, modifiedParameter.Value);
                 }
             }
             // The file is written once, after all values are applied, even if no key matched.
@@ -134,7 +134,7 @@ namespace PluginInstance.Services
         {
             e.ModifiedParameters.ForEach(item =>
             {
-                PluginContext.Log.Warn($"[{nameof(ConfigService)}] - Update parametr {item}");
+                PluginContext.Log.Warn($"[{nameof(ConfigService)}] - Update parameter {item}");
             });
             PluginSettingsHelper.ModifiedParameters = e.ModifiedParameters.ToList();
             // If one name appears several times in the change list, only its last new value is

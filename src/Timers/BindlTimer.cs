@@ -21,7 +21,7 @@ namespace PluginInstance.Timers
         private static Timer _sendProductInfoTimer;
         private static Timer _updateBindlOrdersTimer;
         private static TimeSpan _timeOutSendProduct;
-        private static TimeSpan _timeOutupdateBindlOrders;
+        private static TimeSpan _timeOutUpdateBindlOrders;
         public static bool UpdateBindlOrdersProcessing { get; private set; }
 
         public BindlTimer()
@@ -29,11 +29,11 @@ namespace PluginInstance.Timers
             // A zero setting means 5 minutes; e.g. 15 gives a 15-minute period.
             _timeOutSendProduct = PluginSettingsHelper.SendNomenclatureTimeoutFromMin == 0 ? TimeSpan.FromMinutes(5) : TimeSpan.FromMinutes(PluginSettingsHelper.SendNomenclatureTimeoutFromMin);
             // Values of 5 seconds or less become 10 seconds, e.g. 3 gives 10 and 30 gives 30.
-            _timeOutupdateBindlOrders = PluginSettingsHelper.UpdateOrdersTimeoutFromSec <= 5 ? TimeSpan.FromSeconds(10) : TimeSpan.FromSeconds(PluginSettingsHelper.UpdateOrdersTimeoutFromSec);
+            _timeOutUpdateBindlOrders = PluginSettingsHelper.UpdateOrdersTimeoutFromSec <= 5 ? TimeSpan.FromSeconds(10) : TimeSpan.FromSeconds(PluginSettingsHelper.UpdateOrdersTimeoutFromSec);
 
             // Zero due time sends the nomenclature right away, then every period.
             _sendProductInfoTimer = new Timer(SendNomenclatureAsync, null, TimeSpan.FromMinutes(0), _timeOutSendProduct);
-            _updateBindlOrdersTimer = new Timer(UpdateOrders, null, TimeSpan.FromSeconds(0), _timeOutupdateBindlOrders);
+            _updateBindlOrdersTimer = new Timer(UpdateOrders, null, TimeSpan.FromSeconds(0), _timeOutUpdateBindlOrders);
         }
 
         private void UpdateOrders(object state)
@@ -56,9 +56,9 @@ namespace PluginInstance.Timers
 
         public static void UpdateUpdateBindlOrdersTimer()
         {
-            _timeOutupdateBindlOrders = PluginSettingsHelper.UpdateOrdersTimeoutFromSec <= 5 ? TimeSpan.FromSeconds(10) : TimeSpan.FromSeconds(PluginSettingsHelper.UpdateOrdersTimeoutFromSec);
+            _timeOutUpdateBindlOrders = PluginSettingsHelper.UpdateOrdersTimeoutFromSec <= 5 ? TimeSpan.FromSeconds(10) : TimeSpan.FromSeconds(PluginSettingsHelper.UpdateOrdersTimeoutFromSec);
             // Rearms with zero due time, so an immediate poll follows the change.
-            _updateBindlOrdersTimer.Change(TimeSpan.FromSeconds(0), _timeOutupdateBindlOrders);
+            _updateBindlOrdersTimer.Change(TimeSpan.FromSeconds(0), _timeOutUpdateBindlOrders);
         }
 
         public static void UpdateSendProductInfoTimer()
