@@ -55,30 +55,30 @@ namespace PluginInstance.Helpers
 					}
 					// Only sections served by this terminal's group that have tables are searched,
 					// so a table number from another group is not matched.
-					List<IRestaurantSection> list = (from x in PluginContext.Operations.GetRestaurantSections()
-					where x.Tables.Any<ITable>() && x.TerminalsGroup.Id == hostTerminalsGroup.Id
-					select x).ToList<IRestaurantSection>();
+					List<IRestaurantSection> sections = (from x in PluginContext.Operations.GetRestaurantSections()
+					where x.Tables.Any() && x.TerminalsGroup.Id == hostTerminalsGroup.Id
+					select x).ToList();
 					ITable table = null;
-					foreach (IRestaurantSection restaurantSection in list)
+					foreach (IRestaurantSection restaurantSection in sections)
 					{
 						if (PluginSettingsHelper.FullLog)
 						{
-							string value = JsonConvert.SerializeObject((from t in restaurantSection.Tables
+							string tables = JsonConvert.SerializeObject((from t in restaurantSection.Tables
 							select string.Format("Number: {0}, Name: {1}", t.Number, t.Name)), new JsonSerializerSettings
 							{
 								ReferenceLoopHandling = ReferenceLoopHandling.Ignore
 							});
 							PluginContext.Log.Info("Checking table in section \"" + restaurantSection.Name + "\"...");
-							PluginContext.Log.Info("Tables in section: " + value);
+							PluginContext.Log.Info("Tables in section: " + tables);
 						}
-						foreach (ITable table2 in restaurantSection.Tables)
+						foreach (ITable sectionTable in restaurantSection.Tables)
 						{
 							// The Bindl table id is compared as text with the table number, so
 							// "05" does not match table 5. When no table matches, the group's
 							// default table is used.
-							if (table2.IsActive && table2.Number.ToString().Equals(tableId))
+							if (sectionTable.IsActive && sectionTable.Number.ToString().Equals(tableId))
 							{
-								table = table2;
+								table = sectionTable;
 								break;
 							}
 						}
@@ -88,30 +88,16 @@ namespace PluginInstance.Helpers
 						table = hostTerminalsGroup.DefaultTable;
 					}
 					IUser currentUser = PluginContext.Operations.GetCurrentUser();
-					List<ITable> list2 = new List<ITable>
+					List<ITable> orderTables = new List<ITable>
 					{
 						table
 					};
-					INewOrderStub newOrderStub = editSession.CreateOrder(list2, null, false, currentUser);
-					editSession.SetOrderType(PluginContext.Operations.GetOrderTypes().FirstOrDefault((IOrderType o) => o.OrderServiceType == OrderServiceTypes.Common && o.IsDefaultForServiceType), newOrderStub);
+					INewOrderStub newOrderStub = editSession.CreateOrder(orderTables, null, false, currentUser);
+					editSession.SetOrderType(PluginContext.Operations.GetOrderTypes().FirstOrDefault(o => o.OrderServiceType == OrderServiceTypes.Common && o.IsDefaultForServiceType), newOrderStub);
 					// The guest name carries the requested table id even when the order fell back
 					// to the default table.
 					INewOrderGuestItemStub newOrderGuestItemStub = editSession.AddOrderGuest(bindlOrder.Customer.Name + " (Стол №" + tableId + ")", newOrderStub);
-					int? id;
-					BindlCardInfo userCards;
-					if (bindlOrder.Customer == null)
-					{
-						userCards = null;
-					}
-					else if (!((id = bindlOrder.Customer.Id) == null))
-					{
-						userCards = PluginInstance.ApiClient.GetUserCards(bindlOrder.Customer.Phone);
-					}
-					else
-					{
-						userCards = null;
-					}
-					BindlCardInfo bindlCardInfo = userCards;
+					BindlCardInfo bindlCardInfo = bindlOrder.Customer?.Id != null ? PluginInstance.ApiClient.GetUserCards(bindlOrder.Customer.Phone) : null;
 					if (bindlCardInfo != null)
 					{
 						// This throws if the card has no Loyalty data; the outer catch then
@@ -162,12 +148,12 @@ namespace PluginInstance.Helpers
 				{
 					PluginContext.Log.Error("Error when try add discount. Change sum for add and trying again.", ex);
 				}
-				order = OrderHelper.CreateCommonOrder(PluginContext.Operations.CreateEditSession(), ref products, ref bindlOrder, true);
+				order = CreateCommonOrder(PluginContext.Operations.CreateEditSession(), ref products, ref bindlOrder, true);
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				PluginContext.Log.Error(string.Format("Error create common order (idServer: {0}).", bindlOrder.IdServer), ex2);
-				PluginContext.Operations.AddErrorMessage("Не удалось создать заказ в зале от Bindl!\n" + ex2.Message, "Bindl Plugin");
+				PluginContext.Log.Error(string.Format("Error create common order (idServer: {0}).", bindlOrder.IdServer), ex);
+				PluginContext.Operations.AddErrorMessage("Не удалось создать заказ в зале от Bindl!\n" + ex.Message, "Bindl Plugin");
 			}
 			return order;
 		}
@@ -192,13 +178,12 @@ namespace PluginInstance.Helpers
 				else
 				{
 					IUser currentUser = PluginContext.Operations.GetCurrentUser();
-					IOrderType orderType = PluginContext.Operations.GetOrderTypes().FirstOrDefault((IOrderType t) => t.IsActive && t.IsDefaultForServiceType && t.OrderServiceType == OrderServiceTypes.DeliveryByCourier);
+					IOrderType orderType = PluginContext.Operations.GetOrderTypes().FirstOrDefault(t => t.IsActive && t.IsDefaultForServiceType && t.OrderServiceType == OrderServiceTypes.DeliveryByCourier);
 					DateTime now = DateTime.Now;
 					// Planned delivery time is now plus the self-service duration, or 15 minutes
 					// when no setting exists, e.g. 12:00 gives 12:15.
-					double? num = (double?)PluginContext.Operations.GetFrontDeliverySettings()?.SelfServiceDeliveryDuration?.TotalMinutes;
-					double valueOrDefault = num.GetValueOrDefault(15.0);
-					DateTime deliveryDateTime = now.AddMinutes(valueOrDefault);
+					double deliveryMinutes = PluginContext.Operations.GetFrontDeliverySettings()?.SelfServiceDeliveryDuration?.TotalMinutes ?? 15.0;
+					DateTime deliveryDateTime = now.AddMinutes(deliveryMinutes);
 					BindlCardInfo bindlCardInfo = PluginInstance.ApiClient.GetUserCards(bindlOrder.Customer.Phone);
 					if (bindlCardInfo == null)
 					{
@@ -215,11 +200,11 @@ namespace PluginInstance.Helpers
 						}
 						else
 						{
-							string text = (bindlOrder.BindlAddress != null && !string.IsNullOrEmpty(bindlOrder.BindlAddress.Address)) ? bindlOrder.BindlAddress.Address : null;
+							string addressText = (bindlOrder.BindlAddress != null && !string.IsNullOrEmpty(bindlOrder.BindlAddress.Address)) ? bindlOrder.BindlAddress.Address : null;
 							// A placeholder street found by name is used for every delivery. First
 							// throws if no such street exists, and the failure is then reported by
 							// the generic catch.
-							IStreet street = PluginContext.Operations.SearchStreets("----------", SearchType.Contains, StreetFields.Name, null).First<IStreet>();
+							IStreet street = PluginContext.Operations.SearchStreets("----------", SearchType.Contains, StreetFields.Name, null).First();
 							AddressDto address = new AddressDto
 							{
 								StreetId = street.Id,
@@ -229,7 +214,7 @@ namespace PluginInstance.Helpers
 								Entrance = null,
 								Flat = (string.IsNullOrEmpty(bindlOrder.BindlAddress?.Flat) ? "1" : bindlOrder.BindlAddress.Flat),
 								Floor = null,
-								AdditionalInfo = (!string.IsNullOrEmpty(text) ? text : string.Empty)
+								AdditionalInfo = (!string.IsNullOrEmpty(addressText) ? addressText : string.Empty)
 							};
 							INewDeliveryOrderStub newDeliveryOrderStub = editSession.CreateDeliveryOrder(null, now, bindlOrder.Customer.Phone, address, deliveryDateTime, orderType, clientForBindlOrder, currentUser, null, false);
 							INewOrderGuestItemStub newOrderGuestItemStub = editSession.AddOrderGuest(bindlOrder.Customer?.Name ?? "Гость Bindl", newDeliveryOrderStub);
@@ -257,12 +242,12 @@ namespace PluginInstance.Helpers
 				{
 					PluginContext.Log.Error("Error when try add discount. Change sum for add and trying again.", ex);
 				}
-				order = OrderHelper.CreateDeliveryOrder(PluginContext.Operations.CreateEditSession(), ref products, ref bindlOrder, true);
+				order = CreateDeliveryOrder(PluginContext.Operations.CreateEditSession(), ref products, ref bindlOrder, true);
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				PluginContext.Log.Error(string.Format("Error create delivery order (idServer: {0}).", bindlOrder.IdServer), ex2);
-				PluginContext.Operations.AddErrorMessage("Не удалось создать доставку от Bindl!\n" + ex2.Message, "Bindl Plugin");
+				PluginContext.Log.Error(string.Format("Error create delivery order (idServer: {0}).", bindlOrder.IdServer), ex);
+				PluginContext.Operations.AddErrorMessage("Не удалось создать доставку от Bindl!\n" + ex.Message, "Bindl Plugin");
 			}
 			return order;
 		}

@@ -29,25 +29,25 @@ namespace PluginInstance.Helpers
             {
                 // An existing Bindl payment on the order means it was already processed; nothing
                 // more is added.
-                if (order.Payments.FirstOrDefault((IPaymentItem p) => p.Type.Id == PluginInstance.BindlPayment.Id) != null)
+                if (order.Payments.FirstOrDefault(p => p.Type.Id == PluginInstance.BindlPayment.Id) != null)
                 {
                     result = false;
                 }
                 else
                 {
-                    bool flag = editSession == null;
-                    bool flag2 = false;
-                    bool flag3 = false;
+                    bool isOwnSession = editSession == null;
+                    bool paymentAdded = false;
+                    bool prepaymentAdded = false;
                     if (editSession == null)
                     {
                         editSession = PluginContext.Operations.CreateEditSession();
                     }
                     INewPaymentItemStub newPaymentItemStub = null;
-                    List<BindlPayment> list = (bindlOrder.Payments == null) ? new List<BindlPayment>() : new List<BindlPayment>(bindlOrder.Payments);
+                    List<BindlPayment> payments = (bindlOrder.Payments == null) ? new List<BindlPayment>() : new List<BindlPayment>(bindlOrder.Payments);
                     // Prepayment applies only when the order status is paid by client or by admin.
                     // The second part is then always true, so the payment type does not affect the
                     // result.
-                    bool flag4 = (bindlOrder.PayStatus == BindlPaymentStatus.PaidByClient.DisplayName() || bindlOrder.PayStatus == BindlPaymentStatus.PaidByAdmin.DisplayName()) && (bindlOrder.PaymentType == BindlPaymentType.Prepay.DisplayName() || bindlOrder.PayStatus != BindlPaymentStatus.NotPaid.DisplayName());
+                    bool isPaid = (bindlOrder.PayStatus == BindlPaymentStatus.PaidByClient.DisplayName() || bindlOrder.PayStatus == BindlPaymentStatus.PaidByAdmin.DisplayName()) && (bindlOrder.PaymentType == BindlPaymentType.Prepay.DisplayName() || bindlOrder.PayStatus != BindlPaymentStatus.NotPaid.DisplayName());
                     // Payments can only be added to orders that are still New.
                     if (order.Status != OrderStatus.New)
                     {
@@ -55,11 +55,11 @@ namespace PluginInstance.Helpers
                     }
                     else
                     {
-                        if ((from p in list
+                        if ((from p in payments
                              where p.PaymentTypeId == PluginInstance.BindlPayment.Id.ToString()
-                             select p).FirstOrDefault<BindlPayment>() == null && flag4)
+                             select p).FirstOrDefault() == null && isPaid)
                         {
-                            BindlPayment bindlPayment2 = new BindlPayment
+                            BindlPayment prepayment = new BindlPayment
                             {
                                 Id = Guid.NewGuid().ToString(),
                                 PaymentTypeId = PluginInstance.BindlPayment.Id.ToString(),
@@ -71,20 +71,20 @@ namespace PluginInstance.Helpers
                             // Rounding mode: 123.456 becomes 123.46, or 123 when rounding to whole
                             // units. The bonus sum below is rounded only in the whole-unit mode.
                             decimal sum = isRounding ? decimal.Round(bindlOrder.ResultSum) : decimal.Round(bindlOrder.ResultSum, 2);
-                            newPaymentItemStub = editSession.AddExternalPaymentItem(Guid.Parse(bindlPayment2.Id), sum, true, null, null, PluginInstance.BindlPayment, order, null);
+                            newPaymentItemStub = editSession.AddExternalPaymentItem(Guid.Parse(prepayment.Id), sum, true, null, null, PluginInstance.BindlPayment, order, null);
                             if (newPaymentItemStub == null)
                             {
                                 throw new Exception("Error add payment to order.");
                             }
-                            list.Add(bindlPayment2);
-                            flag2 = true;
-                            flag3 = true;
+                            payments.Add(prepayment);
+                            paymentAdded = true;
+                            prepaymentAdded = true;
                         }
-                        if ((from p in list
+                        if ((from p in payments
                              where p.PaymentTypeId == PluginInstance.BindlExternalBonusPayment.Id.ToString()
-                             select p).FirstOrDefault<BindlPayment>() == null && bindlOrder.BonusSum > decimal.Zero)
+                             select p).FirstOrDefault() == null && bindlOrder.BonusSum > decimal.Zero)
                         {
-                            BindlPayment bindlPayment3 = new BindlPayment
+                            BindlPayment bonusPayment = new BindlPayment
                             {
                                 Id = Guid.NewGuid().ToString(),
                                 PaymentTypeId = PluginInstance.BindlExternalBonusPayment.Id.ToString(),
@@ -94,18 +94,18 @@ namespace PluginInstance.Helpers
                             PluginContext.Log.Warn(string.Format("Bonus to spent for order {0} ({1}) - {2}", order.Number, order.Id, bindlOrder.BonusSum));
                             // The second stub overwrites the first, so the result reflects the
                             // last payment that was added.
-                            newPaymentItemStub = (editSession.AddExternalPaymentItem(Guid.Parse(bindlPayment3.Id), isRounding ? decimal.Round(bindlOrder.BonusSum) : bindlOrder.BonusSum, true, null, null, PluginInstance.BindlExternalBonusPayment, order, null) ?? throw new Exception("Error add bonus to order."));
-                            list.Add(bindlPayment3);
-                            flag2 = true;
+                            newPaymentItemStub = (editSession.AddExternalPaymentItem(Guid.Parse(bonusPayment.Id), isRounding ? decimal.Round(bindlOrder.BonusSum) : bindlOrder.BonusSum, true, null, null, PluginInstance.BindlExternalBonusPayment, order, null) ?? throw new Exception("Error add bonus to order."));
+                            payments.Add(bonusPayment);
+                            paymentAdded = true;
                         }
                         // Written back through ref, so the caller's order record keeps the list of
                         // added payments.
-                        bindlOrder.Payments = new List<BindlPayment>(list);
+                        bindlOrder.Payments = new List<BindlPayment>(payments);
                         // Submits only a session created here, and only if something was added.
-                        if (flag && flag2)
+                        if (isOwnSession && paymentAdded)
                         {
                             PluginContext.Operations.SubmitChanges(editSession, PluginInstance.Credentials);
-                            if (flag3)
+                            if (prepaymentAdded)
                             {
                                 PluginContext.Operations.AddNotificationMessage(string.Format("Bindl: В заказ №{0} был добавлен тип оплаты, так как он был оплачен онлайн. Закройте заказ на кассе.", order.Number), "Bindl Plugin");
                             }
@@ -114,13 +114,13 @@ namespace PluginInstance.Helpers
                     }
                 }
             }
-            catch (ArgumentOutOfRangeException ex2) when (ex2.Message.Contains("doesn't fit for the currency settings"))
+            catch (ArgumentOutOfRangeException ex) when (ex.Message.Contains("doesn't fit for the currency settings"))
             {
                 if (PluginSettingsHelper.FullLog)
                 {
-                    PluginContext.Log.Error("Error when try add payment. Change sum for add and trying again.", ex2);
+                    PluginContext.Log.Error("Error when try add payment. Change sum for add and trying again.", ex);
                 }
-                result = !isRounding && PaymentHelper.TryAddPayment(ref bindlOrder, PluginContext.Operations.GetOrderById(order.Id), null, true);
+                result = !isRounding && TryAddPayment(ref bindlOrder, PluginContext.Operations.GetOrderById(order.Id), null, true);
             }
             return result;
         }
