@@ -19,7 +19,7 @@ namespace PluginInstance.Helpers
             {
                 // Changes are submitted here only when the caller passed no edit session. A caller
                 // that passes its own session must submit it itself.
-                var thisPropertyIsTargetToSubmitChanges = editSession == null;
+                var isOwnSession = editSession == null;
                 IDiscountType discountType = PluginContext.Operations.GetDiscountTypeById(PluginSettingsHelper.FlexibleDiscountId);
 
                 // возвращает ложь если тип скидки не нашелся или если ничего списывать не надо
@@ -47,8 +47,8 @@ namespace PluginInstance.Helpers
                 // While a bill is printed, the discount cannot be changed. The staff member is
                 // warned to cancel the bill, and the call returns false without touching the
                 // order.
-                var isNotNull = order.BillTime != null;
-                if (isNotNull)
+                var isBillPrinted = order.BillTime != null;
+                if (isBillPrinted)
                 { PluginContext.Operations.AddWarningMessage($"Для применения скидки к заказу {order.Number} отмените пречек.", "Bindl Plugin", null);
                     return false;
                 }
@@ -61,7 +61,7 @@ namespace PluginInstance.Helpers
                 editSession.AddFlexibleSumDiscount(resultSum, discountType, PluginContext.Operations.GetOrderById(order.Id));
 
                 // коммитим если не было своей SubmitChanges
-                if (thisPropertyIsTargetToSubmitChanges && !isNotNull)
+                if (isOwnSession && !isBillPrinted)
                     PluginContext.Operations.SubmitChanges(editSession, PluginInstance.Credentials);
                 // When the caller owns the session, true means the discount is queued in that
                 // session, not yet submitted.
@@ -81,8 +81,6 @@ namespace PluginInstance.Helpers
         {
             try
             {
-                OrderExternalData externalData = null;
-                var roundPersent = decimal.Zero;
 
                 // Only orders already loaded from the external service are handled. Any other
                 // order returns false with a null bindlOrder.
@@ -99,7 +97,7 @@ namespace PluginInstance.Helpers
                     return false;
 
                 // получаем информацию по заказу
-                externalData = OrderExternalData.JsonDeserializer(orderExternalData);
+                var externalData = OrderExternalData.JsonDeserializer(orderExternalData);
                 if (externalData is null)
                     return false;
 
@@ -118,15 +116,14 @@ namespace PluginInstance.Helpers
                     .FirstOrDefault(x =>
                         x.Value > 0);
 
-                var discountItems = order.Items
+                var discountItem = order.Items
                     .OfType<IOrderProductItem>()
                     .FirstOrDefault(i => !i.Deleted && i.Id == discItem.Key);
 
-                if (discountItems != null)
-                    decimal.Round(discItem.Value * 100 / (discountItems.ResultSum + discItem.Value), 0);
+                if (discountItem != null)
+                    decimal.Round(discItem.Value * 100 / (discountItem.ResultSum + discItem.Value), 0);
 
                 if (externalData is null ||
-                    externalData.DiscountPercent == 0 ||
                     externalData.DiscountPercent == 0)
                     return false;
 
@@ -143,12 +140,12 @@ namespace PluginInstance.Helpers
                 order = os.GetOrderById(order.Id);
 
                 // получаем круглую сумму для скидки
-                roundPersent = isRounding
+                var discountSum = isRounding
                     ? decimal.Round(externalData.DiscountPercent / 100 * order.FullSum)
                     : decimal.Round(externalData.DiscountPercent / 100 * order.FullSum, 2);
 
                 // добавляем новую скидку
-                editSession.AddFlexibleSumDiscount(roundPersent, discount.Discount.DiscountType, os.GetOrderById(order.Id));
+                editSession.AddFlexibleSumDiscount(discountSum, discount.Discount.DiscountType, os.GetOrderById(order.Id));
 
 
                 os.SubmitChanges(editSession, PluginInstance.Credentials);
