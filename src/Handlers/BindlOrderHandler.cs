@@ -118,8 +118,8 @@ namespace PluginInstance.Handlers
             {
                 BindlOrder currentBindlOrder = null;
                 string orderString = order.TryGetOrderExternalDataByKey("Bindl card_number");
-                var oed = OrderExternalData.JsonDeserializer(orderString);
-                if (oed != null && oed.IsBindlOrder)
+                var orderExternalData = OrderExternalData.JsonDeserializer(orderString);
+                if (orderExternalData != null && orderExternalData.IsBindlOrder)
                 {
                     // The update is sent to the service only when the helper reports that it
                     // changed the discount.
@@ -187,16 +187,16 @@ namespace PluginInstance.Handlers
                     return;
                 }
 
-                var getPayment = cardInfo.Type == "DISCOUNT" ?
+                var paymentResponse = cardInfo.Type == "DISCOUNT" ?
                     PluginInstance.ApiClient.GetPaymentByCard(paymentDiscount, "DISCOUNT") :
                     PluginInstance.ApiClient.GetPaymentByCard(paymentDiscount, "BONUS_DISCOUNT");
 
                 // DiscountSum can come back signed, so its absolute value is used both in the log
                 // and in the flexible discount.
-                PluginContext.Log.Info($"Get result sum from Bindl. Total sum: {getPayment.TotalSum}. Discount is: {Math.Abs(getPayment.DiscountSum)}, Бонусы для списания: {getPayment.BonusesToSpent}");
+                PluginContext.Log.Info($"Get result sum from Bindl. Total sum: {paymentResponse.TotalSum}. Discount is: {Math.Abs(paymentResponse.DiscountSum)}, Бонусы для списания: {paymentResponse.BonusesToSpent}");
 
                 //Применяем скидку только в случае, если она изменилась
-                if (order.ResultSum != getPayment.TotalSum && getPayment.DiscountSum != 0)
+                if (order.ResultSum != paymentResponse.TotalSum && paymentResponse.DiscountSum != 0)
                 {
                     PluginContext.Log.Info("There is no discount now. Try to apply it");
                     // The timestamp is set before submitting, so the order-change event raised by
@@ -204,7 +204,7 @@ namespace PluginInstance.Handlers
                     OrderObserver.LastChanges.Remove(order.Id);
                     OrderObserver.LastChanges.Add(order.Id, DateTime.Now);
 
-                    session.AddFlexibleSumDiscount(isRounding ? decimal.Round(Math.Abs(getPayment.DiscountSum)) : Math.Abs(getPayment.DiscountSum), discount, order);
+                    session.AddFlexibleSumDiscount(isRounding ? decimal.Round(Math.Abs(paymentResponse.DiscountSum)) : Math.Abs(paymentResponse.DiscountSum), discount, order);
 
                     os.SubmitChanges(session, PluginInstance.Credentials);
 
@@ -374,7 +374,7 @@ namespace PluginInstance.Handlers
                 var ordersForSend = new List<BindlOrder>();
                 // If the DB returns null, an empty list is used, so an empty store just sends
                 // nothing.
-                List<BindlOrder> bindlDbOrders = BindlDbOrders.GetAll() ?? new List<BindlOrder>(); ;
+                List<BindlOrder> bindlDbOrders = BindlDbOrders.GetAll() ?? new List<BindlOrder>();
                 foreach (var bindlOrderFromDb in bindlDbOrders)
                 {
                     if (Guid.TryParse(bindlOrderFromDb?.Id, out Guid id))
@@ -521,11 +521,11 @@ namespace PluginInstance.Handlers
 
                 var fromBindlOrders = new List<BindlOrder>(PluginInstance.ApiClient.GetBindlOrders()
                     .Where(i => i.Id == null
-                                || !Guid.TryParse(i.Id, out Guid id))
+                                || !Guid.TryParse(i.Id, out _))
                                 .ToList());
                 // Lists open orders that carry a Bindl card but have no cached service order. The
                 // list is used only for the count in the log.
-                var existIIkoBindlOrdersInDParams = new List<IOrder>(PluginContext.Operations.GetOrders().Where(o =>
+                var iikoOrdersWithBindlGuest = new List<IOrder>(PluginContext.Operations.GetOrders().Where(o =>
                 {
                     var tryGetExtData = o.TryGetOrderExternalDataByKey("Bindl card_number");
                     if (string.IsNullOrEmpty(tryGetExtData))
@@ -545,15 +545,14 @@ namespace PluginInstance.Handlers
 
                 foreach (var bindlOrder in fromBindlOrders)
                 {
-                    var newBindlOrder = bindlOrder;
-                    if (newBindlOrder.ExternalData == null)
+                    if (bindlOrder.ExternalData == null)
                     {
-                        newBindlOrder.ExternalData = new List<ExternalData>();
+                        bindlOrder.ExternalData = new List<ExternalData>();
                     }
 
                     // CreateOrder logs its own failures and returns null, so one bad order does
                     // not stop the others.
-                    var iikoOrder = CreateOrder(bindlOrder);
+                    CreateOrder(bindlOrder);
 
                 }
 
@@ -561,13 +560,13 @@ namespace PluginInstance.Handlers
 
                 if (PluginSettingsHelper.FullLog)
                 {
-                    PluginContext.Log.Info($"New iiko orders count with Bindl guest: {existIIkoBindlOrdersInDParams?.Count}");
+                    PluginContext.Log.Info($"New iiko orders count with Bindl guest: {iikoOrdersWithBindlGuest?.Count}");
                 }
 
                 // Service orders already bound to a till GUID are stored in the DB if they are not
                 // there yet.
                 foreach (var order in BindlOrdersFromApi.Where(i => i.Id != null
-                && Guid.TryParse(i.Id, out Guid ggg) && !BindlDbOrders.Contains(i)))
+                && Guid.TryParse(i.Id, out _) && !BindlDbOrders.Contains(i)))
                 {
                     BindlDbOrders.AddOrUpdate(order);
                 }
@@ -598,7 +597,7 @@ namespace PluginInstance.Handlers
                 var missProductsIds = new List<Guid>();
 
                 // Items whose ProductId is not a GUID are left out by this filter.
-                foreach (var product in (bindlOrder.Items ?? new List<Item>()).Where(p => Guid.TryParse(p.ProductId, out Guid productGuid)))
+                foreach (var product in (bindlOrder.Items ?? new List<Item>()).Where(p => Guid.TryParse(p.ProductId, out _)))
                 {
                     if (!Guid.TryParse(product.ProductId, out Guid productId))
                     {
@@ -643,8 +642,8 @@ namespace PluginInstance.Handlers
 
                 // A created till order that the service does not accept is logged as an error and
                 // queued as a waiting update, so the next poll binds it instead of creating another.
-                var tempBindlOrder = PluginInstance.ApiClient.SendUpdateByOrder(newBindlOrder);
-                if (tempBindlOrder == null)
+                var sentBindlOrder = PluginInstance.ApiClient.SendUpdateByOrder(newBindlOrder);
+                if (sentBindlOrder == null)
                 {
                     BindlDbOrders.AddOrUpdateWaitingUpdateOrder(newBindlOrder);
                     throw new Exception("Error sending order to Bindl.");
@@ -653,8 +652,8 @@ namespace PluginInstance.Handlers
 
                 // The cached entry is matched by server id, because before creation the service
                 // order had no till id.
-                BindlOrdersFromApi.RemoveAll(o => o.IdServer == tempBindlOrder.IdServer);
-                BindlOrdersFromApi.Add(tempBindlOrder);
+                BindlOrdersFromApi.RemoveAll(o => o.IdServer == sentBindlOrder.IdServer);
+                BindlOrdersFromApi.Add(sentBindlOrder);
 
                 return iikoOrder;
             }
