@@ -117,7 +117,6 @@ namespace PluginInstance.Helpers
                     );
 
                     var product = item.Product;
-                    var size = item?.Size;
 
                     //Попросили запретить менять размер #85
                     var newItem = editSession.AddOrderProductItem(bindlItem.Amount, product, PluginContext.Operations.GetOrderById(order.Id), item.Guest, item.Size, price: bindlItem?.Price);
@@ -223,17 +222,16 @@ namespace PluginInstance.Helpers
                 var editSession = PluginContext.Operations.CreateEditSession();
                 var order = PluginContext.Operations.GetOrderById(Guid.Parse(bindlOrder.Id));
                 var orderActualItems = new List<IOrderProductItem>(order.Items.OfType<IOrderProductItem>().Where(i => !i.Deleted));
-                var stopListProducts = PluginContext.Operations.GetActiveProducts();
+                var activeProducts = PluginContext.Operations.GetActiveProducts();
 
                 var needSaveContext = false;
-                var currentItems = new List<Item>();
                 // Lines with a null Id are treated as new. The product lookup throws if ProductId
                 // is not a Guid. A line whose product is missing from the active list is dropped.
                 foreach (var item in bindlOrder.Items.Where(i => i.Id == null).ToList())
                 {
                     var priceCategory = PluginContext.Operations.GetHostTerminalsGroup().PriceCategory;
 
-                    var product = stopListProducts.FirstOrDefault(i => i.Id == Guid.Parse(item.ProductId));
+                    var product = activeProducts.FirstOrDefault(i => i.Id == Guid.Parse(item.ProductId));
                     if (product == null)
                     {
                         bindlOrder.Items.Remove(item);
@@ -267,7 +265,7 @@ namespace PluginInstance.Helpers
                 order = PluginContext.Operations.GetOrderById(order.Id);
 
                 var currentItemsCopy = new List<Item>(bindlOrder.Items);
-                var currentOled = new List<Item>();
+                var matchedItems = new List<Item>();
                 foreach (var item in currentItemsCopy)
                 {
                     // Lines that have no Id are matched to the first live POS item with the same
@@ -280,14 +278,12 @@ namespace PluginInstance.Helpers
                     }
 
                     item.Id = itemProduct?.Id.ToString() ?? compoundItem.Id.ToString();
-                    currentOled.Add(item);
+                    matchedItems.Add(item);
                 }
 
-                currentItems.RemoveAll(i => string.IsNullOrEmpty(i.Id));
-                currentOled.ForEach(i => currentItems.Add(i));
                 // Every line either got an id or caused a throw above, so the order is rebuilt
                 // from the matched list.
-                bindlOrder.Items = new List<Item>(currentOled);
+                bindlOrder.Items = new List<Item>(matchedItems);
             }
             catch (EntityAlreadyInUseException) when (!isRetry)
             {
@@ -298,7 +294,7 @@ namespace PluginInstance.Helpers
             }
         }
 
-        internal static void FillOrderItemModifiers(global::PluginInstance.DTOs.Modifiers.ProductItem item, IEditSession session, IOrderStub orderStub, IOrderProductItemStub productStub, IPriceCategory priceCategory)
+        internal static void FillOrderItemModifiers(ProductItem item, IEditSession session, IOrderStub orderStub, IOrderProductItemStub productStub, IPriceCategory priceCategory)
         {
             var product = PluginContext.Operations.TryGetProductById(item.ProductId);
             var simpleModifiers = product?.GetSimpleModifiers(priceCategory)?.Where(m => m.MaximumAmount > 0)?.ToList()
@@ -306,7 +302,7 @@ namespace PluginInstance.Helpers
             var groupModifiers = product?.GetGroupModifiers(priceCategory)?.Where(m => m.MaximumAmount > 0)?.ToList()
                 ?? new List<IGroupModifier>();
 
-            item.SimpleModifiers ??= new List<global::PluginInstance.DTOs.Modifiers.ProductSimpleModifier>();
+            item.SimpleModifiers ??= new List<ProductSimpleModifier>();
             item.GroupModifiers ??= new List<DTOs.ProductGroupModifier>();
 
             foreach (var group in groupModifiers)
@@ -384,9 +380,9 @@ namespace PluginInstance.Helpers
             }
         }
 
-        private static List<global::PluginInstance.DTOs.Modifiers.ProductSimpleModifier> GetProductSimpleModifiers(List<global::PluginInstance.DTOs.Modifiers.ProductSimpleModifier> modifiers, IProduct product, IPriceCategory priceCategory)
+        private static List<ProductSimpleModifier> GetProductSimpleModifiers(List<ProductSimpleModifier> modifiers, IProduct product, IPriceCategory priceCategory)
         {
-            modifiers = modifiers ?? new List<global::PluginInstance.DTOs.Modifiers.ProductSimpleModifier>();
+            modifiers = modifiers ?? new List<ProductSimpleModifier>();
 
             // Adds each required simple modifier not already listed, at its default amount or else
             // its minimum. The list passed in is changed in place and returned.
@@ -395,15 +391,15 @@ namespace PluginInstance.Helpers
 
             if (requiredSimpleModifiersList != null && requiredSimpleModifiersList.Count > 0)
             {
-                modifiers.AddRange(requiredSimpleModifiersList.Select(x => new global::PluginInstance.DTOs.Modifiers.ProductSimpleModifier(x.Product.Id, x.DefaultAmount > 0 ? x.DefaultAmount : x.MinimumAmount)).ToList());
+                modifiers.AddRange(requiredSimpleModifiersList.Select(x => new ProductSimpleModifier(x.Product.Id, x.DefaultAmount > 0 ? x.DefaultAmount : x.MinimumAmount)).ToList());
             }
 
             return modifiers;
         }
 
-        private static List<global::PluginInstance.DTOs.ProductGroupModifier> GetProductGroupModifiers(List<global::PluginInstance.DTOs.ProductGroupModifier> modifiers, IProduct product, IPriceCategory priceCategory)
+        private static List<DTOs.ProductGroupModifier> GetProductGroupModifiers(List<DTOs.ProductGroupModifier> modifiers, IProduct product, IPriceCategory priceCategory)
         {
-            modifiers = modifiers ?? new List<global::PluginInstance.DTOs.ProductGroupModifier>();
+            modifiers = modifiers ?? new List<DTOs.ProductGroupModifier>();
 
             // A group counts as missing only when none of its child products is already in the
             // list. One chosen child is enough to skip the whole group.
@@ -424,7 +420,7 @@ namespace PluginInstance.Helpers
             return modifiers;
         }
 
-        private static bool FillOrderItemsSimpleModifier(global::PluginInstance.DTOs.Modifiers.ProductSimpleModifier modifier, IEditSession session, IOrderStub orderStub, IOrderProductItemStub productStub)
+        private static bool FillOrderItemsSimpleModifier(ProductSimpleModifier modifier, IEditSession session, IOrderStub orderStub, IOrderProductItemStub productStub)
         {
             var modifierProduct = PluginContext.Operations.TryGetProductById(modifier.ProductId);
 
@@ -438,7 +434,7 @@ namespace PluginInstance.Helpers
             session.AddOrderModifierItem(modifier.Amount, modifierProduct, null, orderStub, productStub);
             return true;
         }
-        private static bool FillOrderItemsGroupModifier(global::PluginInstance.DTOs.ProductGroupModifier modifier, IEditSession session, IOrderStub orderStub, IOrderProductItemStub productStub)
+        private static bool FillOrderItemsGroupModifier(DTOs.ProductGroupModifier modifier, IEditSession session, IOrderStub orderStub, IOrderProductItemStub productStub)
         {
             var modifierProduct = PluginContext.Operations.TryGetProductById(modifier.ProductId);
 
