@@ -199,18 +199,18 @@ namespace PluginInstance
             string listPayments = "=============== Payment types list (plugin) ===============";
 
             // Lists only enabled, visible types of this plugin's payment system.
-            PluginContext.Operations.GetActivePaymentTypes(PaymentProcessor.PaymentSystemKey)?.Where(p => p.IsEnabled && !p.IsHidden).ToList()?.ForEach((System.Action<IPaymentType>)((p) => {
+            PluginContext.Operations.GetActivePaymentTypes(PaymentProcessor.PaymentSystemKey)?.Where(p => p.IsEnabled && !p.IsHidden).ToList()?.ForEach(p => {
                 listPayments += string.Format("\nId: {0} Name: {1}", p.Id, p.Name);
-            }));
+            });
 
             PluginContext.Log.Info(listPayments + "\n===========================================================");
 
             listPayments = "=============== Payment types list (external) ===============";
 
             // Unlike CheckPayments, hidden external types are listed too.
-            PluginContext.Operations.GetPaymentTypes()?.Where(p => p.IsEnabled && p.CanBeExternalProcessed).ToList()?.ForEach((System.Action<IPaymentType>)((p) => {
+            PluginContext.Operations.GetPaymentTypes()?.Where(p => p.IsEnabled && p.CanBeExternalProcessed).ToList()?.ForEach(p => {
                 listPayments += string.Format("\nId: {0} Name: {1}", p.Id, p.Name);
-            }));
+            });
 
             PluginContext.Log.Info(listPayments + "\n============================================================");
         }
@@ -237,9 +237,9 @@ namespace PluginInstance
 
             // Only active, undeleted flexible-sum discounts are listed as candidates for
             // FlexibleDiscountId.
-            PluginContext.Operations.GetDiscountTypes()?.Where(d => !d.Deleted && d.IsActive && d.DiscountByFlexibleSum)?.ToList()?.ForEach((System.Action<IDiscountType>)((d) => {
+            PluginContext.Operations.GetDiscountTypes()?.Where(d => !d.Deleted && d.IsActive && d.DiscountByFlexibleSum)?.ToList()?.ForEach(d => {
                 listDiscounts += string.Format("\nId: {0} Name: {1}", d.Id, d.Name);
-            }));
+            });
 
             PluginContext.Log.Info(listDiscounts + "\n===========================================================");
         }

@@ -236,7 +236,7 @@ namespace PluginInstance.Api
                 return null;
             }
 
-            return JsonConvert.DeserializeObject<PaymentResponse>(responseContentJson?.ToString());
+            return JsonConvert.DeserializeObject<PaymentResponse>(responseContentJson);
         }
 
         public BindlClient GetClient(string cardNumber)
@@ -285,13 +285,13 @@ namespace PluginInstance.Api
         /// </summary>
         public BindlCardData GetCardDataByNumberOrId(string cardId = null, string cardNumber = null)
         {
-            var Url = "";
+            var url = "";
             if (cardId != null)
-                Url = "v1/bonus?card_id=" + cardId;
+                url = "v1/bonus?card_id=" + cardId;
             else
-                Url = "v1/bonus?card_number=" + cardNumber;
+                url = "v1/bonus?card_number=" + cardNumber;
 
-            var result = Request(Url, _get)?.Result;
+            var result = Request(url, _get)?.Result;
             if (string.IsNullOrEmpty(result))
             {
                 return null;

@@ -57,7 +57,7 @@ namespace PluginInstance.DB
             if (_closedOrders?.GetAllEntities() != null)
             {
                 var closedOrder = _closedOrders.GetAllEntities()?.FirstOrDefault(i => !string.IsNullOrEmpty(i) && i.Contains(id.ToString()));
-                return closedOrder != null ? true : false;
+                return closedOrder != null;
             }
 
             return false;
@@ -80,7 +80,7 @@ namespace PluginInstance.DB
             // matching entry's key is Guid.Empty.
             var id = _failedGuest.GetAll()?.FirstOrDefault(i => i.Value == phone).Key;
 
-            return id != Guid.Empty ? true : false;
+            return id != Guid.Empty;
         }
 
         public static void RemoveFailedPhone(string phone)

@@ -30,7 +30,6 @@ namespace PluginInstance.DTOs
             ProductId = item.ProductId;
             Price = item.Price;
             Amount = item.Amount;
-            Price = item.Price;
         }
 
         public Item(Guid? id, Guid productId, decimal amount, decimal price)

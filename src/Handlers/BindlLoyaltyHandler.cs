@@ -20,10 +20,9 @@ namespace PluginInstance.Handlers
         {
             try
             {
-                var credentials = PluginInstance.Credentials;
                 // The card number comes from the "Bindl card_number" external data that
                 // ShowCheckinDialog writes. An order without that data yields null.
-                var cardNumber = OrderExternalData.JsonDeserializer(OperationArgumentExtensions.TryGetOrderExternalDataByKey(menuTuple.order, "Bindl card_number"))?.CardNumber;
+                var cardNumber = OrderExternalData.JsonDeserializer(menuTuple.order.TryGetOrderExternalDataByKey("Bindl card_number"))?.CardNumber;
 
                 var order = menuTuple.order;
 
@@ -134,7 +133,7 @@ namespace PluginInstance.Handlers
             var bindlOrder = BindlOrderHandler.BindlOrdersFromApi.FirstOrDefault(i => i?.Id == menuTuple.order.Id.ToString())?.IdServer;
             // The discount percent is stored together with the card, so the discount can later be
             // applied from the order data alone.
-            var orderExternalData = new OrderExternalData(bindlOrder, cardInfo?.Number, (decimal)cardInfo.Loyalty.DiscountPercent, false);
+            var orderExternalData = new OrderExternalData(bindlOrder, cardInfo?.Number, cardInfo.Loyalty.DiscountPercent, false);
             var json = JsonConvert.SerializeObject(orderExternalData);
             
             // This uses the same key that BeforeOrderBill reads. Changing one without the other

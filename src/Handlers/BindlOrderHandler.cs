@@ -326,8 +326,8 @@ namespace PluginInstance.Handlers
                 // 185.184, which becomes 185.18, or 185 when isRounding is set. decimal.Round
                 // rounds midpoints to the even digit.
                 discSum = isRounding
-                    ? decimal.Round((decimal)orderDTO.DiscountPercent / 100 * order.FullSum)
-                    : decimal.Round((decimal)orderDTO.DiscountPercent / 100 * order.FullSum, 2);
+                    ? decimal.Round(orderDTO.DiscountPercent / 100 * order.FullSum)
+                    : decimal.Round(orderDTO.DiscountPercent / 100 * order.FullSum, 2);
 
                 session.AddFlexibleSumDiscount(discSum, discount.Discount.DiscountType, os.GetOrderById(order.Id));
                 os.SubmitChanges(session, PluginInstance.Credentials);

@@ -102,7 +102,7 @@ namespace PluginInstance.Helpers
 					{
 						// This throws if the card has no Loyalty data; the outer catch then
 						// reports the failure.
-						string externalData = JsonConvert.SerializeObject(new OrderExternalData(bindlOrder?.IdServer, bindlCardInfo?.Number, (decimal)bindlCardInfo.Loyalty.DiscountPercent, true));
+						string externalData = JsonConvert.SerializeObject(new OrderExternalData(bindlOrder?.IdServer, bindlCardInfo?.Number, bindlCardInfo.Loyalty.DiscountPercent, true));
 						editSession.AddOrderExternalData("Bindl card_number", externalData, false, newOrderStub);
 					}
 					IClient clientForBindlOrder = ClientHelper.GetClientForBindlOrder(bindlOrder, bindlCardInfo);
@@ -222,7 +222,7 @@ namespace PluginInstance.Helpers
 							{
 								throw new Exception("Error added products to new delivery order from Bindl.");
 							}
-							string externalData = JsonConvert.SerializeObject(new OrderExternalData(bindlOrder?.IdServer, bindlCardInfo?.Number, (decimal)bindlCardInfo.Loyalty.DiscountPercent, true));
+							string externalData = JsonConvert.SerializeObject(new OrderExternalData(bindlOrder?.IdServer, bindlCardInfo?.Number, bindlCardInfo.Loyalty.DiscountPercent, true));
 							editSession.AddOrderExternalData("Bindl card_number", externalData, false, newDeliveryOrderStub);
 							order = PluginContext.Operations.SubmitChanges(editSession, PluginInstance.Credentials).Get(newDeliveryOrderStub);
 							OrderObserver.LastChanges.Remove(order.Id);
