@@ -32,8 +32,8 @@ namespace PluginInstance.Timers
             _timeOutUpdateBindlOrders = PluginSettingsHelper.UpdateOrdersTimeoutFromSec <= 5 ? TimeSpan.FromSeconds(10) : TimeSpan.FromSeconds(PluginSettingsHelper.UpdateOrdersTimeoutFromSec);
 
             // Zero due time sends the nomenclature right away, then every period.
-            _sendProductInfoTimer = new Timer(SendNomenclatureAsync, null, TimeSpan.FromMinutes(0), _timeOutSendProduct);
-            _updateBindlOrdersTimer = new Timer(UpdateOrders, null, TimeSpan.FromSeconds(0), _timeOutUpdateBindlOrders);
+            _sendProductInfoTimer = new Timer(SendNomenclature, null, TimeSpan.Zero, _timeOutSendProduct);
+            _updateBindlOrdersTimer = new Timer(UpdateOrders, null, TimeSpan.Zero, _timeOutUpdateBindlOrders);
         }
 
         private void UpdateOrders(object state)
@@ -41,7 +41,7 @@ namespace PluginInstance.Timers
             UpdateOrders();
         }
 
-        private void SendNomenclatureAsync(object state)
+        private void SendNomenclature(object state)
         {
             SendNomenclature();
         }
@@ -58,13 +58,13 @@ namespace PluginInstance.Timers
         {
             _timeOutUpdateBindlOrders = PluginSettingsHelper.UpdateOrdersTimeoutFromSec <= 5 ? TimeSpan.FromSeconds(10) : TimeSpan.FromSeconds(PluginSettingsHelper.UpdateOrdersTimeoutFromSec);
             // Rearms with zero due time, so an immediate poll follows the change.
-            _updateBindlOrdersTimer.Change(TimeSpan.FromSeconds(0), _timeOutUpdateBindlOrders);
+            _updateBindlOrdersTimer.Change(TimeSpan.Zero, _timeOutUpdateBindlOrders);
         }
 
         public static void UpdateSendProductInfoTimer()
         {
             _timeOutSendProduct = PluginSettingsHelper.SendNomenclatureTimeoutFromMin == 0 ? TimeSpan.FromMinutes(5) : TimeSpan.FromMinutes(PluginSettingsHelper.SendNomenclatureTimeoutFromMin);
-            _sendProductInfoTimer.Change(TimeSpan.FromMinutes(0), _timeOutSendProduct);
+            _sendProductInfoTimer.Change(TimeSpan.Zero, _timeOutSendProduct);
         }
 
         private void SendNomenclature()
