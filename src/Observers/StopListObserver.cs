@@ -69,9 +69,8 @@ namespace PluginInstance.Observers
             _subscription = PluginContext.Notifications.StopListProductsRemainingAmountsChanged
                 .Select(delegate (VoidValue _)
                 {
-                    Dictionary<IProduct, decimal> dictionary = PluginContext.Operations.GetStopListProductsRemainingAmounts()
+                    return PluginContext.Operations.GetStopListProductsRemainingAmounts()
                         .ToDictionary(entry => entry.Key.Product, entry => entry.Value);
-                    return dictionary;
                 })
                 .Select<Dictionary<IProduct, decimal>, (KeyValuePair<IProduct, decimal>[] AddedProducts,
                     IProduct[] ChangedProducts, KeyValuePair<IProduct, decimal>[] DeletedProducts, Dictionary<IProduct, decimal> RemainingAmounts)>(
