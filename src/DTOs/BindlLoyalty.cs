@@ -11,7 +11,7 @@ namespace PluginInstance.DTOs
         /// Holds the level value as a string, while BindlCardData maps the same key to an int.
         /// </summary>
         [JsonProperty("current_loyalty_level")]
-        public string LoyaltyName { get; set; }
+        public string CurrentLoyaltyLevel { get; set; }
 
         [JsonProperty("type")]
         public string Type { get; set; }

@@ -15,6 +15,6 @@ namespace PluginInstance.DTOs
         public decimal Sum { get; set; }
 
         [JsonProperty("products")]
-        public List<Product> Product { get; set; }
+        public List<Product> Products { get; set; }
     }
 }

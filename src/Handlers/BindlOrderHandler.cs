@@ -177,7 +177,7 @@ namespace PluginInstance.Handlers
                 {
                     CardNumber = cardNumber,
                     Sum = order.FullSum,
-                    Product = items
+                    Products = items
                 };
                 // Only DISCOUNT and BONUS_DISCOUNT cards get a till discount. For any other card
                 // type the flag is released and nothing is changed.

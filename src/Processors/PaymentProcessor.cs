@@ -87,7 +87,7 @@ public class PaymentProcessor : MarshalByRefObject, IPaymentProcessor, IDisposab
             PaymentDiscount request = new()
             {
                 CardNumber = cardNumber,
-                Product = products,
+                Products = products,
                 Sum = order.ResultSum
             };
 
