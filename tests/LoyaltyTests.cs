@@ -2,11 +2,11 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>Check-in, balance, discount at the bill, payment screen guard and bonus payment (J4-J8).</summary>
+/// <summary>Check-in, balance, discount at the bill, payment screen guard and bonus payment.</summary>
 public class LoyaltyTests
 {
     [Fact]
-    public void J4_CheckInByPhoneThenByCardLinksTheGuestOnce()
+    public void CheckInByPhoneThenByCardLinksTheGuestOnce()
     {
         using var till = new Till();
         till.Do("new 1");
@@ -24,7 +24,7 @@ public class LoyaltyTests
     }
 
     [Fact]
-    public void J4_UnknownPhoneUnknownCardAndCancelLinkNothing()
+    public void UnknownPhoneUnknownCardAndCancelLinkNothing()
     {
         using var till = new Till();
         till.Do("new 1");
@@ -44,7 +44,7 @@ public class LoyaltyTests
     [InlineData("1003", "Bindl: Олег Смирнов. Баланс бонусов: 300. Процент скидки: 5%. Процент кэшбека: 3%")]
     [InlineData("1001", "Bindl: Иван Петров. Процент скидки: 10%.")]
     [InlineData("1004", "Bindl: Анна Кузнецова")]
-    public void J5_BalanceIsShownByCardType(string card, string notification)
+    public void BalanceIsShownByCardType(string card, string notification)
     {
         using var till = new Till();
         till.Do("new 1");
@@ -53,7 +53,7 @@ public class LoyaltyTests
     }
 
     [Fact]
-    public void J5_UnregisteredCardShowsPopup()
+    public void UnregisteredCardShowsPopup()
     {
         using var till = new Till();
         till.Do("new 1");
@@ -64,7 +64,7 @@ public class LoyaltyTests
     [Theory]
     [InlineData("1001", 75, "10%")]
     [InlineData("1003", 37.5, "5%")]
-    public void J6_DiscountCardGetsTheServiceDiscountAtTheBill(string card, decimal discount, string percent)
+    public void DiscountCardGetsTheServiceDiscountAtTheBill(string card, decimal discount, string percent)
     {
         using var till = new Till();
         till.Do("new 1");
@@ -81,7 +81,7 @@ public class LoyaltyTests
     }
 
     [Fact]
-    public void J6_ServiceOrderDiscountIsRecomputedAtTheBillAndSent()
+    public void ServiceOrderDiscountIsRecomputedAtTheBillAndSent()
     {
         using var till = new Till();
         var id = till.AppOrder("Иван", "79001110001", 3, false, (Till.Pizza, 1, 450));
@@ -93,7 +93,7 @@ public class LoyaltyTests
     }
 
     [Fact]
-    public void J6_BonusCardLeavesOrderAndBilledOrderIsRefused()
+    public void BonusCardLeavesOrderAndBilledOrderIsRefused()
     {
         using var till = new Till();
         till.Do("new 1");
@@ -108,7 +108,7 @@ public class LoyaltyTests
     }
 
     [Fact]
-    public void J6_AppOrderWithNoItemsLeftIsBilledWithoutError()
+    public void AppOrderWithNoItemsLeftIsBilledWithoutError()
     {
         using var till = new Till();
         var id = till.AppOrder("Иван", "79001110001", 4, false, (Till.Lemonade, 1, 150));
@@ -122,7 +122,7 @@ public class LoyaltyTests
     }
 
     [Fact]
-    public void J7_CardOrderOpensThePaymentScreenOnlyAfterTheBill()
+    public void CardOrderOpensThePaymentScreenOnlyAfterTheBill()
     {
         using var till = new Till();
         till.Do("new 1");
@@ -137,7 +137,7 @@ public class LoyaltyTests
     }
 
     [Fact]
-    public void J8_BonusPaymentIsCappedAtTheAllowedBonuses()
+    public void BonusPaymentIsCappedAtTheAllowedBonuses()
     {
         using var till = new Till();
         till.Do("new 1");
@@ -151,7 +151,7 @@ public class LoyaltyTests
     }
 
     [Fact]
-    public void J8_BonusPaymentRules()
+    public void BonusPaymentRules()
     {
         using var till = new Till();
         till.Do("new 1");

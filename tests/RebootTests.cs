@@ -2,11 +2,11 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>Reboot and unload release what the plugin holds (J17).</summary>
+/// <summary>Reboot and unload release what the plugin holds.</summary>
 public class RebootTests
 {
     [Fact]
-    public void J17_RebootStartsCleanAndQuitLeavesNothingRunning()
+    public void RebootStartsCleanAndQuitLeavesNothingRunning()
     {
         using var till = new Till(config => config["UpdateOrdersTimeout"] = 6, sessionOpen: true);
         till.Do("session");

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>Order reports to the service: updates, closed orders, service cheque, start reconciliation (J9-J11, J14).</summary>
+/// <summary>Order reports to the service: updates, closed orders, service cheque, start reconciliation.</summary>
 public class ReportTests
 {
     private const int Window = 5500;
@@ -23,7 +23,7 @@ public class ReportTests
     }
 
     [Fact]
-    public void J9_CardOrderGetsAServiceOrderThatFollowsItsChanges()
+    public void CardOrderGetsAServiceOrderThatFollowsItsChanges()
     {
         using var till = CardOrderKnownToTheService();
         var created = Assert.Single(Orders(till))!;
@@ -42,7 +42,7 @@ public class ReportTests
     }
 
     [Fact]
-    public void J9_CardOrderBilledAfterItsServiceOrderExistsKeepsOneServiceOrder()
+    public void CardOrderBilledAfterItsServiceOrderExistsKeepsOneServiceOrder()
     {
         using var till = CardOrderKnownToTheService();
         till.Do("bill 1");
@@ -56,7 +56,7 @@ public class ReportTests
     }
 
     [Fact]
-    public void J9_NothingIsSentFromASecondaryCashDesk()
+    public void NothingIsSentFromASecondaryCashDesk()
     {
         using var till = new Till(config => config["IsMainCashDesk"] = "False");
         till.Do("new 1");
@@ -71,7 +71,7 @@ public class ReportTests
     }
 
     [Fact]
-    public void J10_ClosedCardOrderIsReportedAndOtherOrdersGoAnonymous()
+    public void ClosedCardOrderIsReportedAndOtherOrdersGoAnonymous()
     {
         using var till = new Till();
         till.Do("new 1");
@@ -99,7 +99,7 @@ public class ReportTests
     }
 
     [Fact]
-    public void J11_ServiceChequeAcceptsACreatedServiceOrder()
+    public void ServiceChequeAcceptsACreatedServiceOrder()
     {
         using var till = new Till();
         var id = till.AppOrder("Мария", "79001110002", 3, false, (Till.Lemonade, 2, 150));
@@ -111,7 +111,7 @@ public class ReportTests
     }
 
     [Fact]
-    public void J14_RebootReportsFinalStatesAndQueuesChangedOrders()
+    public void RebootReportsFinalStatesAndQueuesChangedOrders()
     {
         using var till = new Till(config => config["IsMainCashDesk"] = "False");
         var deleted = till.AppOrder("Мария", "79001110002", 3, false, (Till.Pizza, 1, 450));

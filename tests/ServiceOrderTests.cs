@@ -4,11 +4,11 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>App orders that become POS orders, and service-side changes (J12, J13).</summary>
+/// <summary>App orders that become POS orders, and service-side changes.</summary>
 public class ServiceOrderTests
 {
     [Fact]
-    public void J12_AppOrdersBecomeTableAndDeliveryOrders()
+    public void AppOrdersBecomeTableAndDeliveryOrders()
     {
         using var till = new Till();
         var table = till.AppOrder("Мария", "79001110002", 3, true, (Till.Pizza, 1, 450), (Till.Salad, 2, 320));
@@ -44,7 +44,7 @@ public class ServiceOrderTests
     }
 
     [Fact]
-    public void J12_OrdersWithUnknownProductsOrNoNameAreNotCreated()
+    public void OrdersWithUnknownProductsOrNoNameAreNotCreated()
     {
         using var till = new Till();
         till.AppOrder("Анна", "79001110004", 2, false, (Till.Cake, 1, 1200));
@@ -59,7 +59,7 @@ public class ServiceOrderTests
     }
 
     [Fact]
-    public void J12_RequiredModifiersReachEachMinimum()
+    public void RequiredModifiersReachEachMinimum()
     {
         const string extras = "33333333-0000-0000-0000-000000000002", parmesan = "44444444-0000-0000-0000-000000000013", crust = "44444444-0000-0000-0000-000000000014";
         using var till = new Till(terminal: t =>
@@ -77,7 +77,7 @@ public class ServiceOrderTests
     }
 
     [Fact]
-    public void J13_ServiceChangesReachPosOrders()
+    public void ServiceChangesReachPosOrders()
     {
         using var till = new Till();
         var changed = till.AppOrder("Мария", "79001110002", 3, false, (Till.Pizza, 1, 450), (Till.Lemonade, 2, 150));
@@ -112,7 +112,7 @@ public class ServiceOrderTests
     }
 
     [Fact]
-    public void J13_QueuedChangesKeepApartOrdersWhoseDigitsMatch()
+    public void QueuedChangesKeepApartOrdersWhoseDigitsMatch()
     {
         using var till = new Till();
         var first = till.AppOrder("Мария", "79001110002", 3, false, (Till.Lemonade, 1, 150));
@@ -128,7 +128,7 @@ public class ServiceOrderTests
     }
 
     [Fact]
-    public void J13_ServiceChangeKeepsACompoundItem()
+    public void ServiceChangeKeepsACompoundItem()
     {
         using var till = new Till();
         var id = till.AppOrder("Мария", "79001110002", 3, false, (Till.HalfPizza, 1, 600), (Till.Lemonade, 1, 150));
@@ -141,7 +141,7 @@ public class ServiceOrderTests
     }
 
     [Fact]
-    public void J13_ChangedOrderKeepsEachLineMatchedToItsPosItem()
+    public void ChangedOrderKeepsEachLineMatchedToItsPosItem()
     {
         using var till = new Till();
         var id = till.AppOrder("Мария", "79001110002", 3, false, (Till.Pizza, 1, 450), (Till.Lemonade, 2, 150));

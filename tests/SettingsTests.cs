@@ -3,13 +3,13 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>The settings editor and the loader's config push (J2, J3).</summary>
+/// <summary>The settings editor and the loader's config push.</summary>
 public class SettingsTests
 {
     private static JsonNode File(Till till) => JsonNode.Parse(System.IO.File.ReadAllText(till.Host.ConfigPath))!;
 
     [Fact]
-    public void J2_EditedSettingsAreSavedAndRebuildTheClientAndTimers()
+    public void EditedSettingsAreSavedAndRebuildTheClientAndTimers()
     {
         using var till = new Till(config => config["FullLog"] = "True", sessionOpen: true);
         Till.WaitFor(() => till.Log.Contains("Stop UpdateOrders"));
@@ -25,7 +25,7 @@ public class SettingsTests
     }
 
     [Fact]
-    public void J2_WrongTokenIsNoDataAndANewOneReachesTheOrderCalls()
+    public void WrongTokenIsNoDataAndANewOneReachesTheOrderCalls()
     {
         using var till = new Till(config => config["ApiToken"] = "old-token");
         Assert.True(till.Shown("NOTIFICATION", "Bindl плагин успешно запущен!"));
@@ -36,7 +36,7 @@ public class SettingsTests
     }
 
     [Fact]
-    public void J2_NomenclatureTimeoutReArmsOnlyItsTimer()
+    public void NomenclatureTimeoutReArmsOnlyItsTimer()
     {
         using var till = new Till(sessionOpen: true);
         Till.WaitFor(() => till.Shown("NOTIFICATION", "Номенклатура успешно отправлена"));
@@ -46,7 +46,7 @@ public class SettingsTests
     }
 
     [Fact]
-    public void J2_UnresolvedPaymentTypeShowsIncorrectConfigFile()
+    public void UnresolvedPaymentTypeShowsIncorrectConfigFile()
     {
         using var till = new Till();
         var unknown = Guid.NewGuid().ToString();
@@ -56,7 +56,7 @@ public class SettingsTests
     }
 
     [Fact]
-    public void J2_EditedBonusPaymentIdResolvesItsPaymentType()
+    public void EditedBonusPaymentIdResolvesItsPaymentType()
     {
         using var till = new Till(config => config["BonusPaymentId"] = Guid.NewGuid().ToString());
         till.Do("menu 1", "BonusPaymentId=88888888-0000-0000-0000-000000000002", "");
@@ -64,7 +64,7 @@ public class SettingsTests
     }
 
     [Fact]
-    public void J2_EditorFailureShowsSettingsOpenEditError()
+    public void EditorFailureShowsSettingsOpenEditError()
     {
         using var till = new Till();
         Directory.Delete(Path.GetDirectoryName(till.Host.ConfigPath)!, true);
@@ -73,7 +73,7 @@ public class SettingsTests
     }
 
     [Fact]
-    public void J3_PushedValuesAreWrittenAndHandedInAgainAtReboot()
+    public void PushedValuesAreWrittenAndHandedInAgainAtReboot()
     {
         using var till = new Till();
         till.Do("config {\"FullLog\": true, \"RequestsTimeout\": 45, \"Unknown\": 1}");

@@ -5,7 +5,7 @@ namespace Tests;
 public class StartTests
 {
     [Fact]
-    public void J1_StartRegistersButtonsAndPaymentSystemAndNotifies()
+    public void StartRegistersButtonsAndPaymentSystemAndNotifies()
     {
         using var till = new Till();
         Assert.True(till.Shown("NOTIFICATION", "Bindl плагин успешно запущен!"));
@@ -16,7 +16,7 @@ public class StartTests
     }
 
     [Fact]
-    public void J1_WrongPinShowsErrorAndStartGoesOn()
+    public void WrongPinShowsErrorAndStartGoesOn()
     {
         using var till = new Till(config => config["Pin"] = "9999");
         Assert.True(till.Shown("ERROR", "Проверьте корректность пинкода"));
@@ -24,7 +24,7 @@ public class StartTests
     }
 
     [Fact]
-    public void J1_WrongDiscountIdLogsTheCandidates()
+    public void WrongDiscountIdLogsTheCandidates()
     {
         using var till = new Till(config => config["FlexibleDiscountId"] = Guid.NewGuid().ToString());
         Assert.Contains("Discounts with flexible sum", till.Log);
@@ -36,14 +36,14 @@ public class StartTests
     [InlineData("ExternalPaymentId")]
     [InlineData("ExternalBonusPaymentId")]
     [InlineData("BonusPaymentId")]
-    public void J1_EmptyPaymentIdShowsIncorrectConfigFile(string setting)
+    public void EmptyPaymentIdShowsIncorrectConfigFile(string setting)
     {
         using var till = new Till(config => config[setting] = Guid.Empty.ToString());
         Assert.True(till.Shown("ERROR", "Конфигурационный файл плагина заполнен некорректно"));
     }
 
     [Fact]
-    public void J18_ExecuteIsLogged()
+    public void ExecuteIsLogged()
     {
         using var till = new Till();
         Assert.Contains("Bindl_Execute", till.Log);

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>Stop list and nomenclature sent to the service (J15, J16).</summary>
+/// <summary>Stop list and nomenclature sent to the service.</summary>
 public class StopListTests
 {
     private static List<(string Product, bool Allowed, decimal Amount)> Report(Till till, int index) =>
@@ -12,7 +12,7 @@ public class StopListTests
     private static int Reports(Till till) => till.State()["stopListReports"]!.AsArray().Count;
 
     [Fact]
-    public void J15_StopListGoesOutWhenTheCafeSessionOpens()
+    public void StopListGoesOutWhenTheCafeSessionOpens()
     {
         using var till = new Till();
         Assert.Equal(0, Reports(till));
@@ -21,7 +21,7 @@ public class StopListTests
     }
 
     [Fact]
-    public void J15_StopListChangesFollowTheObserverRules()
+    public void StopListChangesFollowTheObserverRules()
     {
         using var till = new Till(sessionOpen: true);
         Assert.Equal(1, Reports(till));
@@ -38,7 +38,7 @@ public class StopListTests
     }
 
     [Fact]
-    public void J16_MenuProductsGoOutWithNotifications()
+    public void MenuProductsGoOutWithNotifications()
     {
         using var till = new Till(sessionOpen: true);
         Till.WaitFor(() => till.Shown("NOTIFICATION", "Номенклатура успешно отправлена в Bindl."));
@@ -48,7 +48,7 @@ public class StopListTests
     }
 
     [Fact]
-    public void J16_NoMenuProductShowsError()
+    public void NoMenuProductShowsError()
     {
         using var till = new Till(sessionOpen: true, terminal: data =>
         {
