@@ -279,7 +279,6 @@ namespace PluginInstance.Handlers
                 var bindlOrder = BindlOrdersFromApi.FirstOrDefault(bindl => bindl.Id == order.Id.ToString());
                 if (bindlOrder == null)
                     return;
-                IAppliedDiscountItem discount = null;
 
                 string orderString = order.TryGetOrderExternalDataByKey("Bindl card_number");
                 if (string.IsNullOrEmpty(orderString))
@@ -289,7 +288,7 @@ namespace PluginInstance.Handlers
                 if (orderDTO == null)
                     return;
 
-                discount = order.AppliedDiscounts.FirstOrDefault(x => x.Discount.DiscountType.Id == PluginSettingsHelper.FlexibleDiscountId);
+                var discount = order.AppliedDiscounts.FirstOrDefault(x => x.Discount.DiscountType.Id == PluginSettingsHelper.FlexibleDiscountId);
 
                 if (discount == null)
                     return;
@@ -309,8 +308,6 @@ namespace PluginInstance.Handlers
                 if (orderDTO == null || orderDTO.DiscountPercent == 0)
                     return;
 
-                decimal discSum;
-
                 OrderObserver.LastChanges.Remove(order.Id);
                 OrderObserver.LastChanges.Add(order.Id, DateTime.Now);
 
@@ -325,7 +322,7 @@ namespace PluginInstance.Handlers
                 // The stored percent is used, not the rebuilt one. For example, 15 % of 1234.56 is
                 // 185.184, which becomes 185.18, or 185 when isRounding is set. decimal.Round
                 // rounds midpoints to the even digit.
-                discSum = isRounding
+                var discSum = isRounding
                     ? decimal.Round(orderDTO.DiscountPercent / 100 * order.FullSum)
                     : decimal.Round(orderDTO.DiscountPercent / 100 * order.FullSum, 2);
 
